@@ -1,0 +1,11 @@
+using HarmonyLib;
+
+namespace GC.ValheimPlusPlus.LinkedChests
+{
+  [HarmonyPatch(typeof(Container), nameof(Container.RPC_StackResponse))]
+  internal static class StackGuardPatch
+  {
+    [HarmonyPriority(800)]
+    private static bool Prefix() => LinkedView.EnsureHealthy();
+  }
+}
