@@ -58,7 +58,7 @@ namespace GC.ValheimPlusPlus
                 }
             }
             try {
-                harmony.Patch(target, prefix, postfix, null, finalizer, null);
+                harmony.Patch(target, prefix, postfix, null, finalizer);
                 return true;
             } catch (Exception e) {
                 VppPlugin.Log.LogWarning($"ValheimPlus: {what} konnte nicht eingehängt werden: {e.Message}");

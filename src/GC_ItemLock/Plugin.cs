@@ -33,13 +33,13 @@ internal static class Plugin
 
     internal static bool Blocked => global::BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(Guid);
 
-    internal static bool ItemsOn => ItemsEnabled.Value && !Blocked && MainPlugin.Allowed;
+    internal static bool ItemsOn => ItemsEnabled.Value && !Blocked && VppPlugin.Allowed;
 
-    internal static bool ChestsOn => ChestsEnabled.Value && !Blocked && MainPlugin.Allowed && MainPlugin.OnServer;
+    internal static bool ChestsOn => ChestsEnabled.Value && !Blocked && VppPlugin.Allowed && VppPlugin.OnServer;
 
     internal static void Init(ConfigFile Config, Harmony harmony)
     {
-        Log = MainPlugin.Log;
+        Log = VppPlugin.Log;
         ItemsEnabled = Gc.Bind(Config, "2 - Item Lock", "ItemsEnabled", true,
             "Items fixieren: Alt+Linksklick = weißes Schloss (nicht einlagern, nicht sortieren, Platz nach dem Tod), Alt+Rechtsklick = rotes Schloss (zusätzlich nie zum Craften oder Bauen verbrauchen). Im Inventar und in Kisten.");
         ChestsEnabled = Gc.BindSynced(Config, "2 - Item Lock", "ChestsEnabled", true,

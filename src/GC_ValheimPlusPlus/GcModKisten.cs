@@ -24,8 +24,8 @@ namespace GC.ValheimPlusPlus.ModKisten
         private void Awake()
         {
             Module = GcKern.Register(this, Logger, GcMod.Info);
-            o.Log = Logger;
-            o.Module = Module;
+            ModContext.Log = Logger;
+            ModContext.Module = Module;
             var harmony = new Harmony(GcMod.Guid);
             LinkedChests.Plugin.Init(Config, harmony);
             StationStorage.Plugin.Init(Config, harmony);

@@ -33,11 +33,11 @@ namespace GC.ValheimPlusPlus.LinkedChests
         internal static bool Blocked => BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey(Guid);
 
         /// <summary>Nur dort etwas andeuten und nur anbieten, wo es auch synct.</summary>
-        internal static bool On => Enabled!.Value && !Blocked && o.Allowed && o.OnServer;
+        internal static bool On => Enabled!.Value && !Blocked && ModContext.Allowed && ModContext.OnServer;
 
         internal static void Init(ConfigFile Config, Harmony harmony)
         {
-            Log = o.Log;
+            Log = ModContext.Log;
             // Server steuert, alle gleich.
             Enabled = Gc.BindSynced(Config,
                 "3 - Linked Chests",

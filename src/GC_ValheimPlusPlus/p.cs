@@ -24,7 +24,7 @@ namespace GC.ValheimPlusPlus
             }
             catch (Exception ex)
             {
-                o.Log!.LogWarning($"ValheimPlus: {type.Name}.{name} nicht eindeutig ({ex.Message}).");
+                ModContext.Log!.LogWarning($"ValheimPlus: {type.Name}.{name} nicht eindeutig ({ex.Message}).");
                 return null;
             }
         }
@@ -39,7 +39,7 @@ namespace GC.ValheimPlusPlus
         {
             if (target == null)
             {
-                o.Log!.LogWarning($"ValheimPlus: {what} nicht gefunden, nicht eingehängt.");
+                ModContext.Log!.LogWarning($"ValheimPlus: {what} nicht gefunden, nicht eingehängt.");
                 return false;
             }
             HarmonyMethod?[] handlers = { prefix, postfix, finalizer };
@@ -48,7 +48,7 @@ namespace GC.ValheimPlusPlus
                 var mismatch = part?.method == null ? null : Mismatch(target, part.method);
                 if (mismatch != null)
                 {
-                    o.Log!.LogWarning($"ValheimPlus: {what} passt nicht ({mismatch}), nicht eingehängt.");
+                    ModContext.Log!.LogWarning($"ValheimPlus: {what} passt nicht ({mismatch}), nicht eingehängt.");
                     return false;
                 }
             }
@@ -59,7 +59,7 @@ namespace GC.ValheimPlusPlus
             }
             catch (Exception ex)
             {
-                o.Log!.LogWarning($"ValheimPlus: {what} konnte nicht eingehängt werden: {ex.Message}");
+                ModContext.Log!.LogWarning($"ValheimPlus: {what} konnte nicht eingehängt werden: {ex.Message}");
                 foreach (HarmonyMethod? part in handlers)
                 {
                     if (part?.method != null)

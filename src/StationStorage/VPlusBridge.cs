@@ -6,7 +6,7 @@ using BepInEx.Configuration;
 using GC.Shared;
 using HarmonyLib;
 using UnityEngine;
-using P = GC.Shared.GcPatch;
+using P = GC.ValheimPlusPlus.p;
 
 namespace GC.ValheimPlusPlus.StationStorage
 {

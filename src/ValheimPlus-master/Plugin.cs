@@ -146,11 +146,12 @@ namespace GC.ValheimPlusPlus.ModSchloesser
         {
             Module = GcKern.Register(this, Logger, GcMod.Info);
 
-            ModState.Log = Logger;
-            ModState.Module = Module;
+            VppPlugin.Log = Logger;
+            VppPlugin.Module = Module;
             Harmony harmony = new Harmony("sollavex.gc.schloesser");
 
             ItemLock.Plugin.Init(Config, harmony);
+            StackFix.Plugin.Init(Config, harmony);
 
             Module.TakeOverOldSettings();
 
@@ -233,6 +234,8 @@ namespace GC.ValheimPlusPlus.ModSchloesser
         {
             // GC.ValheimPlusPlus.ItemLock
             typeof(ChestLockRpcPatch), typeof(GraveRestorePatch), typeof(GridIconPatch), typeof(HoverPatch), typeof(MoveAllPatch), typeof(RedContextPatches), typeof(RedInventoryPatches), typeof(RightClickPatch), typeof(SelectPatch), typeof(StackAllPatch), typeof(StackMergePatches), typeof(TakeAllContext), typeof(TooltipPatch),
+            // GC.ValheimPlusPlus.StackFix
+            typeof(StackFix.StackAllPatch),
         };
     }
 }

@@ -49,12 +49,12 @@ namespace GC.ValheimPlusPlus.StationStorage
         }
 
         // ---- effective switches ----
-        internal static bool MenuOn { get { return MenuEnabled.Value && !Blocked && Core.Allowed && Core.OnServer; } }
-        internal static bool ChestsOn { get { return ChestsEnabled.Value && !Blocked && Core.Allowed && Core.OnServer; } }
+        internal static bool MenuOn { get { return MenuEnabled.Value && !Blocked && ModContext.Allowed && ModContext.OnServer; } }
+        internal static bool ChestsOn { get { return ChestsEnabled.Value && !Blocked && ModContext.Allowed && ModContext.OnServer; } }
 
         internal static void Init(ConfigFile Config, Harmony harmony)
         {
-            Log = Core.Log;
+            Log = ModContext.Log;
 
             MenuEnabled = Gc.BindSynced(Config,
                 "4 - Station Storage", "MenuEnabled", true,

@@ -6,7 +6,7 @@ using GC.Shared;
 using static GC.Shared.GcHooks;
 using GC.ValheimPlusPlus;
 
-namespace GC.ValheimPlus.ItemLock
+namespace GC.ValheimPlusPlus.ItemLock
 {
     // Wraps the game's crafting and building checks in the red-lock context.
     [HarmonyPatch]
