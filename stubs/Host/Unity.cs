@@ -315,19 +315,21 @@ namespace UnityEngine
         internal static void DestroyNow(Object obj)
         {
             if (obj == null) return;
+            if (obj is Transform t) obj = t.gameObject;
             if (obj is GameObject go)
             {
                 foreach (Transform child in go.transform.children.ToList()) DestroyNow(child.gameObject);
-                foreach (Component c in go.components.ToList()) DestroyNow(c);
+                foreach (Component c in go.components.ToList()) if (!(c is Transform)) DestroyNow(c);
                 go.transform.parent?.children.Remove(go.transform);
-                go.destroyed = true;
+                go.transform.destroyed = true;
                 Scene.Remove(go);
-                return;
             }
-            if (obj is Component component)
+            else if (obj is Component component)
             {
-                if (component is Transform) { if (!component.gameObject.destroyed) { DestroyNow(component.gameObject); return; } }
-                if (component is MonoBehaviour b && Behaviours.Remove(b)) { try { b.Call("OnDestroy"); } catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); } }
+                if (component is MonoBehaviour b && Behaviours.Remove(b))
+                {
+                    try { b.Call("OnDestroy"); } catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+                }
                 component.gameObject.components.Remove(component);
             }
             obj.destroyed = true;

@@ -15,7 +15,7 @@ public static class World
         ["item_shield_wood"] = "Holzschild", ["item_axe_stone"] = "Steinaxt", ["item_hammer"] = "Hammer",
         ["item_arrow_wood"] = "Holzpfeil", ["item_belt"] = "Gürtel", ["piece_chestwood"] = "Holzkiste",
         ["piece_tombstone"] = "Grabstein", ["piece_smelter"] = "Schmelzofen", ["piece_beehive"] = "Bienenstock",
-        ["piece_sapcollector"] = "Saftzapfer", ["msg_cantopen"] = "Du kannst das nicht öffnen", ["msg_inuse"] = "In Benutzung",
+        ["piece_sapcollector"] = "Saftzapfer", ["piece_chest"] = "Verstärkte Kiste", ["msg_cantopen"] = "Du kannst das nicht öffnen", ["msg_inuse"] = "In Benutzung",
         ["msg_itsfull"] = "Es ist voll", ["piece_container_open"] = "Öffnen", ["KEY_Use"] = "E", ["KEY_AltPlace"] = "Umschalt",
     };
 
@@ -72,6 +72,10 @@ public static class World
         box.m_name = "$piece_chestwood";
         box.m_width = 5;
         box.m_height = 2;
+        Container reinforced = Piece(zns, "piece_chest", "$piece_chest").AddComponent<Container>();
+        reinforced.m_name = "$piece_chest";
+        reinforced.m_width = 6;
+        reinforced.m_height = 4;
         GameObject grave = Prefab(zns, "Player_tombstone");
         Container graveBox = grave.AddComponent<Container>();
         graveBox.m_name = "$piece_tombstone";
@@ -81,7 +85,8 @@ public static class World
         grave.AddComponent<TombStone>();
         Piece(zns, "piece_workbench", "$piece_workbench").AddComponent<CraftingStation>().m_name = "$piece_workbench";
         Piece(zns, "guard_stone", "$piece_guardstone").AddComponent<PrivateArea>().m_radius = 32f;
-        Piece(zns, "wood_wall", "$piece_woodwall");
+        Piece(zns, "wood_wall", "$piece_woodwall").GetComponent<Piece>().m_resources =
+            new[] { new Piece.Requirement { m_resItem = wood, m_amount = 2 } };
 
         GameObject smelterGo = Piece(zns, "smelter", "$piece_smelter");
         Smelter smelter = smelterGo.AddComponent<Smelter>();
