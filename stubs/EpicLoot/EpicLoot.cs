@@ -46,6 +46,7 @@ namespace EpicLoot
     {
         private static void Prefix(ZNetScene __instance)
         {
+            if (ObjectDB.instance.GetItemPrefab("DustMagic") != null) return;
             GameObject dust = GameObject.CreatePrefab("DustMagic", typeof(ZNetView));
             ItemDrop drop = dust.AddComponent<ItemDrop>();
             drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData

@@ -37,37 +37,45 @@ namespace UnityEngine
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);
             GameObject copy = source.CloneTree(null, map);
             if (place) { copy.transform.position = position; copy.transform.rotation = rotation; }
-            foreach (var pair in map.ToList()) if (pair.Value is Component c) Remap(c, map);
+            foreach (var pair in map.ToList()) if (pair.Key is Component c && !(c is Transform)) CopySerialized(c, (Component)pair.Value, map);
             copy.Activate();
             return original is GameObject ? copy as T : map[original] as T;
         }
 
-        // Verweise innerhalb der kopierten Hierarchie zeigen auf die Kopien, Listen werden kopiert.
-        private static void Remap(Component c, Dictionary<object, object> map)
+        // Wie Unity kopiert Instantiate nur, was serialisiert wird: öffentliche, beschreibbare Felder serialisierbarer Art.
+        // Verweise innerhalb der kopierten Hierarchie zeigen auf die Kopien, Listen und Arrays werden kopiert.
+        internal static void CopySerialized(Component from, Component to, Dictionary<object, object> map)
         {
-            for (Type t = c.GetType(); t != typeof(Component); t = t.BaseType)
-                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+            for (Type t = from.GetType(); t != typeof(Component) && t != typeof(Object); t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.DeclaredOnly))
                 {
-                    object value = f.GetValue(c);
-                    if (value == null || f.FieldType.IsValueType) continue;
-                    if (map.TryGetValue(value, out object mapped)) f.SetValue(c, mapped);
-                    else if (value is System.Collections.IList list && f.FieldType.IsGenericType && f.FieldType.GetGenericTypeDefinition() == typeof(List<>))
+                    Type type = f.FieldType;
+                    if (f.IsInitOnly || typeof(Delegate).IsAssignableFrom(type) || typeof(System.Collections.IDictionary).IsAssignableFrom(type)) continue;
+                    object value = f.GetValue(from);
+                    if (value is System.Collections.IList list && type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
                     {
-                        var copy = (System.Collections.IList)Activator.CreateInstance(f.FieldType);
-                        foreach (object item in list) copy.Add(item != null && map.TryGetValue(item, out object m) ? m : item);
-                        f.SetValue(c, copy);
+                        var copy = (System.Collections.IList)Activator.CreateInstance(type);
+                        foreach (object item in list) copy.Add(Map(item, map));
+                        value = copy;
                     }
-                    else if (value is Array array && f.FieldType.IsArray)
+                    else if (value is Array array)
                     {
                         var copy = (Array)array.Clone();
-                        for (int i = 0; i < copy.Length; i++)
-                            if (copy.GetValue(i) is object item && map.TryGetValue(item, out object m)) copy.SetValue(m, i);
-                        f.SetValue(c, copy);
+                        for (int i = 0; i < copy.Length; i++) copy.SetValue(Map(copy.GetValue(i), map), i);
+                        value = copy;
                     }
+                    else if (value != null && !type.IsValueType && !(value is string) && !(value is Object))
+                    {
+                        if (!type.IsDefined(typeof(SerializableAttribute), false)) continue;
+                        value = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(value, null);
+                    }
+                    f.SetValue(to, Map(value, map));
                 }
         }
 
-        internal Object ShallowCopy() => (Object)MemberwiseClone();
+        private static object Map(object value, Dictionary<object, object> map)
+            => value != null && map.TryGetValue(value, out object mapped) ? mapped : value;
+
 
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object
@@ -142,11 +150,16 @@ namespace UnityEngine
             copy.components.Clear();
             foreach (Component c in components)
             {
-                var cc = (Component)c.ShallowCopy();
-                cc.destroyed = false;
+                var cc = (Component)Activator.CreateInstance(c.GetType(), true);
                 cc.Attach(copy);
-                if (c is Transform t) { copy.transform = (Transform)cc; copy.transform.children = new List<Transform>(); }
-                if (cc is MonoBehaviour mb) mb.ResetRuntime();
+                if (c is Transform t)
+                {
+                    copy.transform = (Transform)cc;
+                    copy.transform.localPosition = t.localPosition;
+                    copy.transform.rotation = t.rotation;
+                    copy.transform.localScale = t.localScale;
+                    if (t is RectTransform rt) CopySerialized(rt, cc, map);
+                }
                 copy.components.Add(cc);
                 map[c] = cc;
             }
@@ -245,7 +258,6 @@ namespace UnityEngine
         internal List<(string method, float at, float rate)> invokes = new List<(string, float, float)>();
         internal virtual int ExecutionOrder => 0;
 
-        internal void ResetRuntime() { started = awake = false; invokes = new List<(string, float, float)>(); }
         internal void Wake() { awake = true; Loop.Behaviours.Add(this); Call("Awake"); }
 
         internal void Call(string method)

@@ -32,6 +32,7 @@ public class ItemDrop : MonoBehaviour
         return drop;
     }
 
+    [Serializable]
     public class ItemData
     {
         public SharedData m_shared = new SharedData();
@@ -79,6 +80,7 @@ public class ItemDrop : MonoBehaviour
             TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool, Attach_Atgeir, Fish, TwoHandedWeaponLeft, AmmoNonEquipable, Trinket,
         }
 
+        [Serializable]
         public class SharedData
         {
             public string m_name = "";
