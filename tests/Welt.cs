@@ -40,9 +40,10 @@ public class Welt : ILogListener
     public static InventoryGui Gui => InventoryGui.instance;
     public static List<string> Meldungen => MessageHud.instance.m_shown.Select(m => m.text).ToList();
 
-    /// <summary>Ein frischer Ort, weit weg von allem anderen: leeres Inventar, nichts offen, nichts gedrückt.</summary>
+    /// <summary>Ein frischer Ort, weit weg von allem anderen: leeres Inventar, nichts offen, nichts gedrückt, keine Kiste gewählt.</summary>
     public static Vector3 Ort()
     {
+        typeof(GC.ValheimPlusPlus.LinkedChests.Plugin).GetField("selectedMaster", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         Input.ReleaseAll();
         Gui.Hide();
         var ort = new Vector3(++orte * 1000f, 0f, 0f);

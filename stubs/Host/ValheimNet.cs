@@ -153,7 +153,8 @@ public class ZNetPeer
 public class ZNet : MonoBehaviour
 {
     public static ZNet instance;
-    private static long uid = 2001L;
+    private const long Self = 2001L;
+    private static long uid = Self;
     public bool m_isServer = true;
     public bool m_dedicated;
     public double m_netTime = 3600.0;
@@ -182,13 +183,13 @@ public class ZNet : MonoBehaviour
         try { action(); } finally { uid = self; }
     }
 
-    // Ein RPC an den Besitzer (0 = niemand: der Aufrufer selbst), an sich oder an einen verbundenen Peer;
+    // Ein RPC an den Besitzer (0 = niemand: der Aufrufer selbst), an diesen Rechner oder an einen verbundenen Peer;
     // an einen unbekannten Empfänger geht er verloren.
     internal static void Route(long target, Action<long> deliver)
     {
         long sender = uid;
-        if (target == 0L || target == sender) { deliver(sender); return; }
-        if (instance != null && instance.m_peers.Any(p => p.m_uid == target)) RunAs(target, () => deliver(sender));
+        if (target == 0L || target == sender) deliver(sender);
+        else if (target == Self || (instance != null && instance.m_peers.Any(p => p.m_uid == target))) RunAs(target, () => deliver(sender));
     }
 }
 
