@@ -123,8 +123,9 @@ public class KistenTests
         // Tote Plätze am Ende nehmen nichts.
         Assert.False(fenster.AddItem(Item("Resin"), 1, 5, 5, true));
         Assert.Equal(32, fenster.GetEmptySlots());
-        Assert.Equal(new Vector2i(0, 5), fenster.FindEmptySlot(false));
         Assert.False(fenster.CanAddItem(Item("Resin", 50 * 32 + 1)));
+        for (int x = 0; x < 4; x++) Assert.True(fenster.AddItem(Item("Hammer"), 1, x, 5, true));
+        Assert.Equal(new Vector2i(0, 4), fenster.FindEmptySlot(false));
 
         // Holz aus a in den Teil von b: beide echten Inventare ändern sich, gespeichert wird das echte.
         ItemDrop.ItemData holz = fenster.GetItemAt(0, 0);
@@ -132,10 +133,10 @@ public class KistenTests
         Gui.OnSelectedItem(Gui.m_containerGrid, null, new Vector2i(0, 3), InventoryGrid.Modifier.Select);
         Assert.Empty(realA.m_inventory);
         Assert.Equal(new Vector2i(2, 1), realB.m_inventory.Single(i => i.m_shared.m_name == "$item_wood").m_gridPos);
-        b.Save();
-        var gespeichert = new Inventory("", null, 6, 4);
-        gespeichert.Load(new ZPackage(b.m_nview.GetZDO().GetByteArray(ZDOVars.s_items)));
-        Assert.Equal(12, gespeichert.NrOfItemsIncludingStacks());
+        a.Save();
+        var gespeichert = new Inventory("", null, 5, 2);
+        gespeichert.Load(new ZPackage(a.m_nview.GetZDO().GetByteArray(ZDOVars.s_items)));
+        Assert.Empty(gespeichert.m_inventory);
 
         // Ein Item auf einem toten Platz findet einen freien; eine Änderung von außen kommt ins Fenster.
         ItemDrop.ItemData harz = Item("Resin", 2);
@@ -144,8 +145,9 @@ public class KistenTests
         fenster.Changed();
         Assert.Equal(2, Anzahl(realA, "Resin"));
         realB.AddItem(Item("Coal", 4));
-        Loop.Run(0.6f);
-        Assert.Equal(4, Anzahl(fenster, "Coal"));
+        ZNet.RunAs(4242L, () => b.m_nview.InvokeRPC("GC_ChestNoAuto", true));
+        Loop.Run(1.2f);
+        Assert.Equal((4, 2, 5, 7, 4), (Anzahl(fenster, "Coal"), Anzahl(fenster, "Resin"), Anzahl(fenster, "Wood"), Anzahl(fenster, "Stone"), Anzahl(fenster, "Hammer")));
 
         // Zu: jede Kiste hat ihr Inventar zurück, b ist frei.
         Gui.Hide();
@@ -172,7 +174,7 @@ public class KistenTests
     {
         Vector3 ort = Ort();
         Container a = Kiste(ort + new Vector3(2f, 0f, 0f)), b = Kiste(ort + new Vector3(4f, 0f, 0f));
-        Container c = Kiste(ort + new Vector3(6f, 0f, 0f)), d = Kiste(ort + new Vector3(8f, 0f, 0f));
+        Container c = Kiste(ort + new Vector3(6f, 0f, 0f)), d = Kiste(ort + new Vector3(8f, 0f, 0f)), e = Kiste(ort + new Vector3(10f, 0f, 0f));
         AltK(a);
         AltK(b);
         void Oeffne(Container kiste) { kiste.Interact(Spieler, false, false); Loop.Frame(); }
@@ -189,10 +191,9 @@ public class KistenTests
         b.OnDestroyed();
         Assert.Null(Gui.m_currentContainer);
 
-        // c hat ein verbundener Spieler offen (Absage), d gehört einem, der nicht mehr da ist (keine Antwort).
+        // c hat ein verbundener Spieler offen (Absage), d und e gehören einem, der nicht mehr da ist (keine Antwort).
         Gui.Hide();
-        AltK(c);
-        AltK(d);
+        foreach (Container kiste in new[] { c, d, e }) AltK(kiste);
         var (zumAnderen, _) = ZRpc.Pair();
         var anderer = new ZNetPeer(zumAnderen, 4242L);
         ZNet.instance.OnNewConnection(anderer);
@@ -200,19 +201,19 @@ public class KistenTests
         {
             Fremd(c, 4242L);
             Fremd(d, 5353L);
+            Fremd(e, 5353L);
             int vorher = Meldungen.Count;
             Oeffne(a);
             Loop.Run(5f);
             Assert.Equal(new[] { GcLoc.Get("gclc_view_busy") }, Meldungen.Skip(vorher));
             Assert.Same(a, Gui.m_currentContainer);
 
-            // Die späte Antwort von d wird geschluckt; ein frischer Klick auf d öffnet es.
+            // Die späte Antwort von d wird geschluckt; nach einem frischen Klick auf e öffnet dessen Antwort e.
             d.m_nview.InvokeRPC(ZNet.GetUID(), "RPC_OpenResponse", true);
             Assert.Same(a, Gui.m_currentContainer);
-            d.m_inUse = false;
-            d.m_nview.GetZDO().SetOwner(ZNet.GetUID());
-            Oeffne(d);
-            Assert.Same(d, Gui.m_currentContainer);
+            Oeffne(e);
+            e.m_nview.InvokeRPC(ZNet.GetUID(), "RPC_OpenResponse", true);
+            Assert.Same(e, Gui.m_currentContainer);
         }
         finally { ZNet.instance.Disconnect(anderer); }
     }

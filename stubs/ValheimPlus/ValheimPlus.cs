@@ -20,22 +20,23 @@ namespace ValheimPlus
     public static class InventoryAssistant
     {
         /// <summary>Alle Kisten im Umkreis (ohne Grabsteine); mit checkWard nur die, auf deren Schutzzone man Zugriff hat.</summary>
-        public static List<Container> GetNearbyChests(GameObject target, float range, bool checkWard = true)
+        public static List<Container> GetNearbyChests(GameObject target, float range, bool checkWard = true) => Nearby(target, range, checkWard);
+
+        public static List<Container> GetNearbyChestsForMachine(GameObject target, float range, bool checkWard = true) => Nearby(target, range, checkWard);
+
+        public static List<ItemDrop.ItemData> GetNearbyChestItemsByContainerList(List<Container> nearbyChests)
+            => nearbyChests.SelectMany(c => c.GetInventory().GetAllItems()).ToList();
+
+        public static List<ItemDrop.ItemData> GetNearbyChestItems(GameObject target, float range = 10f, bool checkWard = true)
+            => Nearby(target, range, checkWard).SelectMany(c => c.GetInventory().GetAllItems()).ToList();
+
+        private static List<Container> Nearby(GameObject target, float range, bool checkWard)
             => Object.FindObjectsOfType<Container>()
                 .Where(c => c.GetInventory() != null && c.GetComponent<TombStone>() == null && c.gameObject != target
                     && Vector3.Distance(c.transform.position, target.transform.position) <= range
                     && (!checkWard || PrivateArea.CheckAccess(c.transform.position, 0f, false, true)))
                 .OrderBy(c => Vector3.Distance(c.transform.position, target.transform.position))
                 .ToList();
-
-        public static List<Container> GetNearbyChestsForMachine(GameObject target, float range, bool checkWard = true)
-            => GetNearbyChests(target, range, checkWard);
-
-        public static List<ItemDrop.ItemData> GetNearbyChestItemsByContainerList(List<Container> nearbyChests)
-            => nearbyChests.SelectMany(c => c.GetInventory().GetAllItems()).ToList();
-
-        public static List<ItemDrop.ItemData> GetNearbyChestItems(GameObject target, float range = 10f, bool checkWard = true)
-            => GetNearbyChestItemsByContainerList(GetNearbyChests(target, range, checkWard));
 
         public static bool ChestContainsItem(Container chest, ItemDrop.ItemData needle) => chest.GetInventory().ContainsItemByName(needle.m_shared.m_name);
         public static bool ChestContainsItem(Container chest, string needle) => chest.GetInventory().ContainsItemByName(needle);
