@@ -54,7 +54,6 @@ namespace BepInEx
     {
         public static string BepInExRootPath { get; private set; } = Path.Combine(Environment.CurrentDirectory, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
 
         /// <summary>Vom Wirt gesetzt: der BepInEx-Ordner dieser Installation.</summary>
         public static void SetRoot(string root)
@@ -75,7 +74,7 @@ namespace BepInEx
             BepInPlugin meta = GetType().GetCustomAttribute<BepInPlugin>();
             Info = Bootstrap.Chainloader.PluginInfos.TryGetValue(meta.GUID, out PluginInfo info) ? info : new PluginInfo { Metadata = meta };
             Logger = Logging.Logger.CreateLogSource(meta.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false);
         }
     }
 }
@@ -169,12 +168,10 @@ namespace BepInEx.Logging
             var args = new LogEventArgs(data, level, this);
             foreach (ILogListener l in Logger.Listeners.ToList()) l.LogEvent(this, args);
         }
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 
     public class ConsoleLogListener : ILogListener
@@ -263,7 +260,6 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         private T value;
-        public event EventHandler SettingChanged;
 
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(file, definition, typeof(T), defaultValue, description)
@@ -279,7 +275,6 @@ namespace BepInEx.Configuration
                 T clamped = (T)ClampValue(value);
                 if (Equals(this.value, clamped)) return;
                 this.value = clamped;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
             }
         }
@@ -298,7 +293,7 @@ namespace BepInEx.Configuration
         public ConfigEntryBase this[ConfigDefinition key] => entries[key];
         public ConfigEntryBase this[string section, string key] => entries[new ConfigDefinition(section, key)];
 
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
+        public ConfigFile(string configPath, bool saveOnInit)
         {
             ConfigFilePath = configPath;
             if (File.Exists(configPath)) Reload();
@@ -408,7 +403,6 @@ namespace BepInEx.Configuration
 
         /// <summary>Die Haupttaste wurde in diesem Frame gedrückt, alle Zusatztasten sind gehalten.</summary>
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && Modifiers.All(Input.GetKey);
 
         public override string ToString() => MainKey == KeyCode.None ? "Not set" : string.Join(" + ", new[] { MainKey }.Concat(Modifiers));
 

@@ -39,8 +39,6 @@ namespace Jotunn.Configs
     public class ConfigurationManagerAttributes
     {
         public bool? IsAdminOnly;
-        public bool? Browsable;
-        public int? Order;
     }
 }
 

@@ -248,7 +248,6 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
     }
 
     /// <summary>Komponenten mit Awake, Start, Update, OnDestroy und Invoke wie in Unity, aufgerufen per Name.</summary>
@@ -271,8 +270,6 @@ namespace UnityEngine
 
         public void Invoke(string methodName, float time) => invokes.Add((methodName, Time.time + time, -1f));
         public void InvokeRepeating(string methodName, float time, float repeatRate) => invokes.Add((methodName, Time.time + time, repeatRate));
-        public void CancelInvoke() => invokes.Clear();
-        public bool IsInvoking(string methodName) => invokes.Any(i => i.method == methodName);
     }
 
     /// <summary>Der Frame-Takt: Start, Update und fällige Invokes aller lebenden Komponenten, danach das Zerstören.</summary>
@@ -364,9 +361,7 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => DownNow.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool anyKey => Held.Count > 0;
 
         public static void Press(params KeyCode[] keys) { foreach (KeyCode k in keys) if (Held.Add(k)) DownNow.Add(k); }
         public static void Release(params KeyCode[] keys) { foreach (KeyCode k in keys) Held.Remove(k); }
@@ -480,14 +475,12 @@ namespace UnityEngine
         public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
-        public static int RoundToInt(float f) => (int)Math.Round(f);
         public static bool Approximately(float a, float b) => Math.Abs(a - b) < 1e-5f * Math.Max(1f, Math.Max(Math.Abs(a), Math.Abs(b)));
     }
 
     public static class Random
     {
-        private static System.Random rng = new System.Random(1);
-        public static void InitState(int seed) => rng = new System.Random(seed);
+        private static readonly System.Random rng = new System.Random(1);
         public static float value => (float)rng.NextDouble();
         public static float Range(float min, float max) => min + (max - min) * value;
         public static int Range(int min, int max) => max <= min ? min : rng.Next(min, max);
@@ -528,14 +521,6 @@ namespace UnityEngine
         public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
         public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
 
-        public static Quaternion Euler(float x, float y, float z)
-        {
-            double r = Math.PI / 360.0;
-            double cx = Math.Cos(x * r), sx = Math.Sin(x * r), cy = Math.Cos(y * r), sy = Math.Sin(y * r), cz = Math.Cos(z * r), sz = Math.Sin(z * r);
-            return new Quaternion((float)(sx * cy * cz + cx * sy * sz), (float)(cx * sy * cz - sx * cy * sz),
-                (float)(cx * cy * sz - sx * sy * cz), (float)(cx * cy * cz + sx * sy * sz));
-        }
-
         public static Vector3 operator *(Quaternion q, Vector3 v)
         {
             float x2 = q.x * 2f, y2 = q.y * 2f, z2 = q.z * 2f;
@@ -552,9 +537,6 @@ namespace UnityEngine
         public float r, g, b, a;
         public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
         public static Color white => new Color(1f, 1f, 1f);
-        public static Color black => new Color(0f, 0f, 0f);
-        public static Color gray => new Color(0.5f, 0.5f, 0.5f);
-        public static Color clear => new Color(0f, 0f, 0f, 0f);
         public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
         public static bool operator !=(Color x, Color y) => !(x == y);
         public override bool Equals(object o) => o is Color c && this == c;
@@ -569,7 +551,6 @@ namespace UnityEngine.Events
     {
         private readonly List<Action> listeners = new List<Action>();
         public void AddListener(Action call) => listeners.Add(call);
-        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() { foreach (Action a in listeners.ToList()) a(); }
     }
 }
@@ -599,7 +580,6 @@ namespace UnityEngine.UI
     {
         public class ButtonClickedEvent : Events.UnityEvent { }
         public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
-        public bool interactable { get; set; } = true;
     }
 }
 

@@ -263,12 +263,6 @@ public class InventoryGui : MonoBehaviour
         if (item != null && Player.m_localPlayer != null && grid == m_playerGrid) Player.m_localPlayer.UseItem(grid.GetInventory(), item, true);
     }
 
-    public void OnSplitOk(int amount)
-    {
-        if (m_splitItem != null) SetupDragItem(m_splitItem, m_splitInventory, amount);
-        OnSplitCancel();
-    }
-
     public void OnSplitCancel()
     {
         m_splitItem = null;

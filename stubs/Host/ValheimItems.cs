@@ -92,7 +92,6 @@ public class ItemDrop : MonoBehaviour
             public float m_durabilityPerLevel = 50f;
             public string m_ammoType = "";
             public bool m_questItem;
-            public bool m_teleportable = true;
         }
     }
 }
@@ -357,7 +356,6 @@ public class ObjectDB : MonoBehaviour
     private void Awake() => instance = this;
 
     public GameObject GetItemPrefab(string name) => m_items.FirstOrDefault(p => p != null && p.name == name);
-    public Recipe GetRecipe(ItemDrop.ItemData item) => m_recipes.FirstOrDefault(r => r.m_item != null && r.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 }
 
 public class Recipe : UnityEngine.Object

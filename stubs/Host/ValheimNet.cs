@@ -43,7 +43,6 @@ public class ZDO
     private readonly Dictionary<int, object> values = new Dictionary<int, object>();
     private long owner;
     internal bool valid = true;
-    public string m_prefab;
     public uint DataRevision { get; private set; }
 
     public bool IsValid() => valid;
@@ -79,7 +78,6 @@ public class ZDO
     public float GetFloat(int key, float defaultValue = 0f) => Get(key, defaultValue);
     public bool GetBool(int key, bool defaultValue = false) => GetInt(key, defaultValue ? 1 : 0) != 0;
     public string GetString(int key, string defaultValue = "") => Get(key, defaultValue);
-    public Vector3 GetVec3(int key, Vector3 defaultValue) => Get(key, defaultValue);
     public byte[] GetByteArray(int key, byte[] defaultValue = null) => Get(key, defaultValue);
     public int GetInt(string key, int defaultValue = 0) => GetInt(key.GetStableHashCode(), defaultValue);
     public long GetLong(string key, long defaultValue = 0L) => GetLong(key.GetStableHashCode(), defaultValue);
@@ -169,7 +167,6 @@ public class ZNet : MonoBehaviour
     public bool IsDedicated() => m_dedicated;
     public DateTime GetTime() => new DateTime((long)(m_netTime * 10000000.0));
     public void SetNetTime(double time) => m_netTime = time;
-    public List<ZNetPeer> GetPeers() => m_peers;
 
     /// <summary>Ein anderer Rechner hat sich verbunden.</summary>
     public void OnNewConnection(ZNetPeer peer) => m_peers.Add(peer);
@@ -208,14 +205,13 @@ public class RoutedMethod : RoutedMethodBase
 
 public class ZNetView : MonoBehaviour
 {
-    public const long Everybody = 0L;
     private ZDO m_zdo;
     public readonly Dictionary<int, RoutedMethodBase> m_functions = new Dictionary<int, RoutedMethodBase>();
     internal override int ExecutionOrder => -100;
 
     private void Awake()
     {
-        m_zdo = new ZDO { m_prefab = Utils.GetPrefabName(gameObject) };
+        m_zdo = new ZDO();
         m_zdo.SetOwner(ZNet.GetUID());
         ZNetScene.instance?.m_instances.Add(this);
     }
@@ -238,7 +234,6 @@ public class ZNetView : MonoBehaviour
     public void Register<T>(string name, Action<long, T> f) => Add(name, f);
     public void Register<T, U>(string name, Action<long, T, U> f) => Add(name, f);
     public void Register<T, U, V>(string name, Action<long, T, U, V> f) => Add(name, f);
-    public void Unregister(string name) => m_functions.Remove(name.GetStableHashCode());
 
     public void InvokeRPC(string method, params object[] parameters)
     {
@@ -260,7 +255,6 @@ public class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
-    public List<GameObject> m_nonNetViewPrefabs = new List<GameObject>();
     internal readonly List<ZNetView> m_instances = new List<ZNetView>();
 
     private void Awake() => instance = this;

@@ -8,13 +8,8 @@ using UnityEngine;
 
 public class EffectList
 {
-    public GameObject[] m_effectPrefabs = new GameObject[0];
-    public int m_created;
     public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f, int variant = -1)
-    {
-        m_created++;
-        return new GameObject[0];
-    }
+        => new GameObject[0];
 }
 
 public class PlayerProfile
@@ -40,7 +35,6 @@ public class Character : MonoBehaviour
     public string m_name = "";
     public ZNetView m_nview;
     protected virtual void Awake() => m_nview = GetComponent<ZNetView>();
-    public virtual bool IsPlayer() => false;
 }
 
 public class Humanoid : Character
@@ -88,7 +82,6 @@ public class Player : Humanoid
         public ItemDrop.ItemData m_item;
         public float m_time;
         public float m_health;
-        public float m_stamina;
     }
 
     public List<Food> m_foods = new List<Food>();
@@ -97,7 +90,6 @@ public class Player : Humanoid
     public long m_playerID;
     public string m_playerName = "";
 
-    public override bool IsPlayer() => true;
     public long GetPlayerID() => m_playerID;
     public string GetPlayerName() => m_playerName;
     public GameObject GetHoverObject() => m_hovering;
@@ -251,7 +243,6 @@ public class PrivateArea : MonoBehaviour
     public float m_radius = 10f;
     public ZNetView m_nview;
     public Piece m_piece;
-    public readonly List<long> m_permitted = new List<long>();
 
     private void Awake()
     {
@@ -268,7 +259,7 @@ public class PrivateArea : MonoBehaviour
     public bool HaveLocalAccess()
     {
         long id = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
-        return m_piece == null || m_piece.GetCreator() == id || m_permitted.Contains(id);
+        return m_piece == null || m_piece.GetCreator() == id;
     }
 
     public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false)
@@ -308,7 +299,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     public Inventory m_inventory;
     public bool m_inUse;
     public uint m_lastRevision = uint.MaxValue;
-    public Action m_onTakeAllSuccess;
     private bool m_loading;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -444,7 +434,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     {
         if (!granted || Player.m_localPlayer == null) return;
         Player.m_localPlayer.GetInventory().MoveAll(m_inventory);
-        m_onTakeAllSuccess?.Invoke();
     }
 
     public void StackAll()
@@ -819,7 +808,6 @@ public class CookingStation : MonoBehaviour, Interactable
     {
         public ItemDrop m_from;
         public ItemDrop m_to;
-        public float m_cookTime = 10f;
     }
 
     public string m_name = "Cooking station";
@@ -859,7 +847,6 @@ public class Fermenter : MonoBehaviour
     {
         public ItemDrop m_from;
         public ItemDrop m_to;
-        public int m_producedItems = 6;
     }
 
     public string m_name = "Fermenter";
