@@ -95,6 +95,12 @@ public class KernTests
         string[] koepfe = Object.FindObjectsOfType<UnityEngine.UI.Text>().Select(t => t.text).Where(t => t.StartsWith("GC_")).ToArray();
         Assert.Equal(new[] { "GC_Schloesser 1.6.0", "GC_Kisten 1.6.0", "GC_Baeume 1.6.0", "GC_BasisEssen 1.6.0" }, koepfe);
 
+        using (Setze("sollavex.gc.basisessen", "6 - Base Hunger", "Enabled", false))
+        {
+            Druecke(KeyCode.F7);
+            Druecke(KeyCode.F7);
+            Assert.NotNull(Zeile("GC_BasisEssen 1.6.0  (Aus)"));
+        }
         Klicke(Zeile("Items fixieren: An"), "Umschalten");
         Assert.False((bool)Eintrag("sollavex.gc.schloesser", "2 - Item Lock", "ItemsEnabled").BoxedValue);
         Klicke(Zeile("Items fixieren: Aus"), "Umschalten");

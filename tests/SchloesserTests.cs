@@ -237,6 +237,12 @@ public class SchloesserTests
         Assert.Equal(GcLoc.Get("gcl_chest_unlocked"), Meldungen.Last());
         Assert.DoesNotContain(GcLoc.Get("gcl_hover_locked"), kiste.GetHoverText());
 
+        // Beim Schreiben im Chat zählen die Tasten nicht.
+        Chat.instance.m_focused = true;
+        Druecke(KeyCode.L);
+        Chat.instance.m_focused = false;
+        Assert.False(Gc.IsAutoLocked(kiste));
+
         // In der Schutzzone eines anderen ändert sich nichts.
         Baue("guard_stone", ort + new Vector3(0f, 0f, 3f)).GetComponent<Piece>().SetCreator(4242L);
         Druecke(KeyCode.L);
