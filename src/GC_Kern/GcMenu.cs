@@ -36,7 +36,7 @@ namespace GC.Shared
         {
             main = new Row { Key = key, Entry = entry, Blocked = blocked, BlockedBy = blockedBy, Visible = visible };
             Rows.Add(main);
-            return value != null ? Sub(key + "_value", value, step, unit) : this;
+            return value != null ? Sub(key, value, step, unit) : this;
         }
 
         /// <summary>Eine Unterzeile: Schalter, Zahl mit −/+ oder angezeigte Taste.</summary>

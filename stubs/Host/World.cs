@@ -109,11 +109,11 @@ public static class World
             .m_conversion.Add(new Fermenter.ItemConversion { m_from = meadBase, m_to = mead });
 
         // Bäume mit Stumpf; Buche und Kiefer haben einen Setzling, die Eiche nicht, ihr Stumpf hat einen eigenen Hover.
-        GameObject beech = Tree(zns, "Beech1", Prefab(zns, "BeechStub"), wood);
-        GameObject pine = Tree(zns, "Pine_tree", Prefab(zns, "Pinetree_01_Stub"), wood);
+        GameObject beech = Tree(zns, "Beech1", Prefab(zns, "BeechStub"));
+        GameObject pine = Tree(zns, "Pine_tree", Prefab(zns, "Pinetree_01_Stub"));
         GameObject oakStub = Prefab(zns, "OakStub");
         oakStub.AddComponent<HoverText>().m_text = "$prop_stump";
-        Tree(zns, "Oak1", oakStub, wood);
+        Tree(zns, "Oak1", oakStub);
         Sapling(zns, "Beech_Sapling", 3000f, 5000f, beech);
         Sapling(zns, "PineTree_Sapling", 3000f, 5000f, pine);
 
@@ -163,7 +163,7 @@ public static class World
         return child;
     }
 
-    private static GameObject Tree(ZNetScene scene, string name, GameObject stub, ItemDrop log)
+    private static GameObject Tree(ZNetScene scene, string name, GameObject stub)
     {
         GameObject prefab = Prefab(scene, name);
         prefab.layer = LayerMask.NameToLayer("static_solid");
