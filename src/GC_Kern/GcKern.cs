@@ -53,7 +53,7 @@ namespace GC.Shared
         {
             var module = new GcModule(plugin, log, info);
             Modules.Add(module);
-            Log?.LogInfo($"{info.Name} {info.Version} angemeldet (Stufe {info.Stufe}).");
+            Log.LogInfo($"{info.Name} {info.Version} angemeldet (Stufe {info.Stufe}).");
             return module;
         }
 

@@ -48,7 +48,7 @@ namespace GC.Shared
         }
 
         /// <summary>Der Hauptschalter des Kerns.</summary>
-        public bool Allowed => GcKern.Enabled == null || GcKern.Enabled.Value;
+        public bool Allowed => GcKern.Enabled.Value;
 
         /// <summary>Läuft dieses Modul auch auf dem Server: auf dem Server und allein immer, als Client erst, wenn der Server es genannt hat.</summary>
         public bool OnServer => ZNet.instance == null || ZNet.instance.IsServer() || GcKern.ServerModules.Contains(Info.Id);

@@ -103,7 +103,7 @@ namespace EpicLoot_UnityLib
         }
     }
 
-    public class EnchantingTable : MonoBehaviour, Hoverable, Interactable
+    public class EnchantingTable : MonoBehaviour, Hoverable
     {
         public List<(string name, int amount)> m_cost = new List<(string, int)>();
 
@@ -116,7 +116,6 @@ namespace EpicLoot_UnityLib
             return true;
         }
 
-        public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
         public string GetHoverText() => Localization.instance.Localize("$mod_epicloot_assets_enchantingtable\n[<color=yellow><b>$KEY_Use</b></color>] $piece_use");
         public string GetHoverName() => "$mod_epicloot_assets_enchantingtable";
     }

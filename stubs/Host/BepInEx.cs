@@ -301,12 +301,6 @@ namespace BepInEx.Configuration
         }
 
         public bool ContainsKey(ConfigDefinition key) => entries.ContainsKey(key);
-        public bool TryGetEntry<T>(ConfigDefinition key, out ConfigEntry<T> entry)
-        {
-            entry = entries.TryGetValue(key, out ConfigEntryBase e) ? e as ConfigEntry<T> : null;
-            return entry != null;
-        }
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)

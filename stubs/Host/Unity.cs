@@ -77,7 +77,6 @@ namespace UnityEngine
             => value != null && map.TryGetValue(value, out object mapped) ? mapped : value;
 
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object
             => Loop.Scene.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).ToArray();
     }
@@ -177,7 +176,6 @@ namespace UnityEngine
         internal void Attach(GameObject go) { owner = go; name = go.name; }
         public GameObject gameObject => owner;
         public Transform transform => owner.transform;
-        public string tag { get; set; } = "Untagged";
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type type) => owner.GetComponent(type);
         public T GetComponentInParent<T>() => transform.GetComponentInParent<T>();
@@ -381,9 +379,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.WriteLine(message);
         public static void LogException(Exception e) => Console.WriteLine(e);
     }
 
@@ -394,10 +389,8 @@ namespace UnityEngine
         private static readonly string[] Names =
             { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "", "character", "piece", "terrain",
               "item", "ghost", "character_trigger", "static_solid", "piece_nonsolid", "Default_small", "vehicle" };
-        public int value;
         public static int NameToLayer(string name) => Array.IndexOf(Names, name);
         public static int GetMask(params string[] names) => names.Select(NameToLayer).Where(l => l >= 0).Aggregate(0, (m, l) => m | (1 << l));
-        public static implicit operator int(LayerMask mask) => mask.value;
     }
 
     public class Collider : Component
@@ -431,27 +424,22 @@ namespace UnityEngine
         public Material sharedMaterial { get; set; } = new Material();
         // Wie in Unity: der erste Zugriff macht eine eigene Kopie des geteilten Materials.
         public Material material { get => material_ ??= new Material(sharedMaterial); set => material_ = value; }
-        public Material[] materials { get => new[] { material }; set => material = value.FirstOrDefault(); }
     }
     public class MeshRenderer : Renderer { }
 
     public class Texture2D : Object
     {
-        public int width, height;
-        public Texture2D(int width, int height) { this.width = width; this.height = height; }
+        public Texture2D(int width, int height) { }
     }
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite();
     }
 
     public struct Rect
     {
-        public float x, y, width, height;
-        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+        public Rect(float x, float y, float width, float height) { }
     }
 
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
@@ -468,7 +456,6 @@ namespace UnityEngine
         public static int Min(int a, int b) => Math.Min(a, b);
         public static float Max(float a, float b) => Math.Max(a, b);
         public static int Max(int a, int b) => Math.Max(a, b);
-        public static float Abs(float f) => Math.Abs(f);
         public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
         public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
         public static float Clamp01(float v) => Clamp(v, 0f, 1f);

@@ -13,12 +13,6 @@ public interface Hoverable
     string GetHoverName();
 }
 
-public interface Interactable
-{
-    bool Interact(Humanoid user, bool hold, bool alt);
-    bool UseItem(Humanoid user, ItemDrop.ItemData item);
-}
-
 public class HoverText : MonoBehaviour, Hoverable
 {
     public string m_text = "";

@@ -32,9 +32,6 @@ public class Game : MonoBehaviour
 
 public class Character : MonoBehaviour
 {
-    public string m_name = "";
-    public ZNetView m_nview;
-    protected virtual void Awake() => m_nview = GetComponent<ZNetView>();
 }
 
 public class Humanoid : Character
@@ -79,9 +76,7 @@ public class Player : Humanoid
     public class Food
     {
         public string m_name = "";
-        public ItemDrop.ItemData m_item;
         public float m_time;
-        public float m_health;
     }
 
     public List<Food> m_foods = new List<Food>();
@@ -236,7 +231,7 @@ public class Piece : MonoBehaviour
     }
 }
 
-/// <summary>Der Wächterstein: innerhalb seines Radius haben nur der Erbauer und Freigegebene Zugriff.</summary>
+/// <summary>Der Wächterstein: innerhalb seines Radius hat nur der Erbauer Zugriff.</summary>
 public class PrivateArea : MonoBehaviour
 {
     public static readonly List<PrivateArea> m_allAreas = new List<PrivateArea>();
@@ -285,7 +280,7 @@ public class CraftingStation : MonoBehaviour
 }
 
 /// <summary>Eine Kiste: Inventar im ZDO, Öffnen, Alles nehmen und Stapeln über RPCs beim Besitzer.</summary>
-public class Container : MonoBehaviour, Hoverable, Interactable
+public class Container : MonoBehaviour, Hoverable
 {
     public enum PrivacySetting { Private, Group, Public }
     public string m_name = "Container";
@@ -392,7 +387,6 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     // Beim Besitzer: wer nicht darf oder wenn ein anderer sie offen hat, bekommt eine Absage.
     private bool Grant(long uid, long playerID) => CheckAccess(playerID) && !(IsInUse() && uid != ZNet.GetUID());
@@ -526,7 +520,7 @@ public class TreeBase : MonoBehaviour
     public void Grow() => m_growStarted = Time.time;
 }
 
-public class Switch : MonoBehaviour, Hoverable, Interactable
+public class Switch : MonoBehaviour, Hoverable
 {
     public delegate bool Callback(Switch caller, Humanoid user, ItemDrop.ItemData item);
     public delegate string TooltipCallback();
@@ -539,7 +533,6 @@ public class Switch : MonoBehaviour, Hoverable, Interactable
     public bool Interact(Humanoid character, bool hold, bool alt)
         => !hold && m_onUse != null && m_onUse(this, character, null);
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => m_onUse != null && m_onUse(this, user, item);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText() => m_onHover != null ? m_onHover() : Localization.instance.Localize(m_hoverText);
@@ -670,7 +663,7 @@ public class Smelter : MonoBehaviour
 }
 
 /// <summary>Bienenstock: Honig sammelt sich über die Zeit, Entnehmen legt ihn vor den Stock.</summary>
-public class Beehive : MonoBehaviour, Hoverable, Interactable
+public class Beehive : MonoBehaviour, Hoverable
 {
     public string m_name = "Beehive";
     public int m_maxHoney = 4;
@@ -711,7 +704,6 @@ public class Beehive : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
@@ -720,7 +712,7 @@ public class Beehive : MonoBehaviour, Hoverable, Interactable
 }
 
 /// <summary>Saftzapfer: wie der Bienenstock, mit Saft.</summary>
-public class SapCollector : MonoBehaviour, Hoverable, Interactable
+public class SapCollector : MonoBehaviour, Hoverable
 {
     public string m_name = "SapCollector";
     public int m_maxLevel = 10;
@@ -761,7 +753,6 @@ public class SapCollector : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetHoverText()
@@ -770,7 +761,7 @@ public class SapCollector : MonoBehaviour, Hoverable, Interactable
 }
 
 /// <summary>Feuerstelle: Benutzen legt ein Stück Brennstoff aus dem Inventar nach.</summary>
-public class Fireplace : MonoBehaviour, Hoverable, Interactable
+public class Fireplace : MonoBehaviour, Hoverable
 {
     public string m_name = "Fire";
     public ItemDrop m_fuelItem;
@@ -795,13 +786,12 @@ public class Fireplace : MonoBehaviour, Hoverable, Interactable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public string GetHoverText() => Localization.instance.Localize($"{m_name} ( {GetFuel():0}/{m_maxFuel:0} )");
     public string GetHoverName() => m_name;
 }
 
 /// <summary>Kochstelle: Benutzen legt etwas Kochbares aus dem Inventar auf.</summary>
-public class CookingStation : MonoBehaviour, Interactable
+public class CookingStation : MonoBehaviour
 {
     [Serializable]
     public class ItemConversion
@@ -836,7 +826,6 @@ public class CookingStation : MonoBehaviour, Interactable
         return true;
     }
 
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 /// <summary>Gärbottich: nimmt eine Zutat auf und gärt sie; SlowUpdate sieht regelmäßig nach.</summary>
