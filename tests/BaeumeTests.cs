@@ -14,7 +14,7 @@ public class BaeumeTests
     private const string Abschnitt = "5 - Tree Regrow";
 
     // Fällt den Baum und gibt den Stumpf zurück, der an seiner Stelle steht.
-    private static RegrowStub Faelle(string baum, Vector3 stelle, float groesse = 1f)
+    internal static RegrowStub Faelle(string baum, Vector3 stelle, float groesse = 1f)
     {
         GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab(baum), stelle, Quaternion.identity);
         go.transform.localScale = new Vector3(groesse, groesse, groesse);

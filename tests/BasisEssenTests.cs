@@ -8,7 +8,7 @@ public class BasisEssenTests
     private const string Essen = "sollavex.gc.basisessen";
 
     // Wie viel Essenszeit in zehn Sekunden Spielzeit verloren geht.
-    private static float Verlust(Player wer)
+    internal static float Verlust(Player wer)
     {
         var essen = new Player.Food { m_name = "Met", m_time = 1000f };
         wer.m_foods.Add(essen);

@@ -27,7 +27,7 @@ namespace GC.ValheimPlusPlus.BaseFood {
         internal static ConfigEntry<string> Stations = null!;
         internal static ConfigEntry<bool> WardNeedsAccess = null!;
 
-        internal static bool On => Enabled.Value;
+        internal static bool On => Enabled.Value && BasisEssenContext.Allowed;
 
         internal static void Init(ConfigFile Config, Harmony harmony) {
             Log = BasisEssenContext.Log;

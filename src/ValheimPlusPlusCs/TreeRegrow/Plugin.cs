@@ -29,7 +29,7 @@ namespace GC.ValheimPlusPlus.TreeRegrow {
         internal static ConfigEntry<bool> ShowHover = null!;
 
         internal static bool Blocked => Chainloader.PluginInfos.ContainsKey(Guid);
-        internal static bool On => Enabled.Value && !Blocked;
+        internal static bool On => Enabled.Value && !Blocked && BaeumeContext.Allowed;
         internal static bool HoverOn => ShowHover.Value && !Blocked;
 
         // Stumpf-Prefab → Baum-Prefabs, die einen solchen Stumpf haben
