@@ -34,6 +34,8 @@ public class KistenTests
     {
         Vector3 ort = Ort();
         Container a = Kiste(ort + new Vector3(2f, 0f, 0f)), b = Kiste(ort + new Vector3(4f, 0f, 0f));
+        // Beide gehören einem anderen Spieler, der sie nicht offen hat: sie werden übernommen.
+        foreach (Container k in new[] { a, b }) k.m_nview.GetZDO().SetOwner(4242L);
         AltK(a);
         Assert.Equal(GcLoc.Get("gclc_master_selected", "Holzkiste", "K + LeftAlt"), Meldungen.Last());
         AltK(a);

@@ -31,14 +31,14 @@ namespace GC.Shared
 
         public static string Read(ZNetView? view) => view != null && view.IsValid() ? view.GetZDO().GetString(Key, "") : "";
 
-        /// <summary>Die Nummer, neu vergeben vom Besitzer (eine Kiste ohne Besitzer wird übernommen); null, solange ein anderer sie benutzt.</summary>
+        /// <summary>Die Nummer, neu vergeben vom Besitzer (eine freie Kiste wird übernommen); null, solange ein anderer sie benutzt.</summary>
         public static string? Ensure(Container chest, ZNetView view)
         {
             if (view == null || !view.IsValid() || InUse(view)) return null;
             string id = Read(view);
             if (id.Length == 0)
             {
-                if (!view.GetZDO().HasOwner()) view.ClaimOwnership();
+                view.ClaimOwnership();
                 if (!view.IsOwner()) return null;
                 id = System.Guid.NewGuid().ToString("N");
                 view.GetZDO().Set(Key, id);
