@@ -45,7 +45,7 @@ public class VPlusTests
         Assert.Equal(5, In(gesperrt, "CopperOre"));
         Assert.Equal(4, In(rot, "CopperOre"));
         Assert.False(InventoryAssistant.ChestContainsItem(rot, "$item_copperore"));
-        Assert.DoesNotContain(InventoryAssistant.GetNearbyChestItems(ofen.gameObject, 10f), Gc.IsHardLocked);
+        Assert.Empty(InventoryAssistant.GetNearbyChestItems(ofen.gameObject, 10f));
         Assert.DoesNotContain(gesperrt, InventoryAssistant.GetNearbyChests(ofen.gameObject, 10f));
     }
 

@@ -28,7 +28,7 @@ namespace ValheimPlus
             => nearbyChests.SelectMany(c => c.GetInventory().GetAllItems()).ToList();
 
         public static List<ItemDrop.ItemData> GetNearbyChestItems(GameObject target, float range = 10f, bool checkWard = true)
-            => Nearby(target, range, checkWard).SelectMany(c => c.GetInventory().GetAllItems()).ToList();
+            => GetNearbyChests(target, range, checkWard).SelectMany(c => c.GetInventory().GetAllItems()).ToList();
 
         private static List<Container> Nearby(GameObject target, float range, bool checkWard)
             => Object.FindObjectsOfType<Container>()
