@@ -39,7 +39,6 @@ namespace GC.Shared
             if (id.Length == 0)
             {
                 view.ClaimOwnership();
-                if (!view.IsOwner()) return null;
                 id = System.Guid.NewGuid().ToString("N");
                 view.GetZDO().Set(Key, id);
             }
