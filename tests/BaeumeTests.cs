@@ -23,7 +23,7 @@ public class BaeumeTests
         return Object.FindObjectsOfType<RegrowStub>().Single(s => Vector3.Distance(s.transform.position, stelle) < 0.01f);
     }
 
-    private static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
+    internal static ZDO Zdo(Component c) => c.GetComponent<ZNetView>().GetZDO();
 
     // Sekunden bis zum Nachwachsen, nach dem ersten Check.
     private static double Rest(RegrowStub stumpf)

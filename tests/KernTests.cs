@@ -32,17 +32,15 @@ public class KernTests
             Assert.DoesNotContain(linkZeile, kiste.GetHoverText());
 
             // Bäume und Basis-Essen ruhen auch: kein Nachwachsen, voller Hunger an der Werkbank, im Menü beide aus.
-            Input.ReleaseAll();
             GC.ValheimPlusPlus.TreeRegrow.RegrowStub stumpf = BaeumeTests.Faelle("Beech1", ort + new Vector3(5f, 0f, 5f));
             Baue("piece_workbench", ort + new Vector3(12f, 40f, 0f));
             Assert.Equal(10f, BasisEssenTests.Verlust(Spieler), 3);
             Loop.Run(1f);
-            Assert.Equal(0L, stumpf.GetComponent<ZNetView>().GetZDO().GetLong("gc_regrow_at"));
+            Assert.Equal(0L, BaeumeTests.Zdo(stumpf).GetLong("gc_regrow_at"));
             Druecke(KeyCode.F7);
             Assert.NotNull(Zeile("GC_Baeume 1.6.0  (Aus)"));
             Assert.NotNull(Zeile("GC_BasisEssen 1.6.0  (Aus)"));
             Druecke(KeyCode.F7);
-            Input.Press(KeyCode.LeftAlt);
         }
         Gui.OnSelectedItem(Gui.m_playerGrid, holz, holz.m_gridPos, InventoryGrid.Modifier.Select);
         Assert.True(Gc.IsLocked(holz));
