@@ -150,6 +150,12 @@ public class KistenTests
         ZNet.RunAs(4242L, () => b.m_nview.InvokeRPC("GC_ChestNoAuto", true));
         Loop.Run(1.2f);
         Assert.Equal((4, 2, 5, 7, 4), (Anzahl(fenster, "Coal"), Anzahl(fenster, "Resin"), Anzahl(fenster, "Wood"), Anzahl(fenster, "Stone"), Anzahl(fenster, "Hammer")));
+        // Von außen kommt Honig in a, der Spieler legt gleich danach Stein auf denselben Platz: beides bleibt.
+        realA.AddItem(Item("Honey", 3));
+        ItemDrop.ItemData stein = fenster.GetItemAt(4, 1);
+        Gui.OnSelectedItem(Gui.m_containerGrid, stein, stein.m_gridPos, InventoryGrid.Modifier.Select);
+        Gui.OnSelectedItem(Gui.m_containerGrid, null, new Vector2i(1, 0), InventoryGrid.Modifier.Select);
+        Assert.Equal((3, 7, 3), (Anzahl(realA, "Honey"), Anzahl(realA, "Stone"), Anzahl(fenster, "Honey")));
 
         // Zu: jede Kiste hat ihr Inventar zurück, b ist frei.
         Gui.Hide();

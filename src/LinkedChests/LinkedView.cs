@@ -32,6 +32,7 @@ internal static class LinkedView
         public int Offset;                // first slot index in the virtual inventory
         public int Capacity;              // slots of the real inventory
         public int Synced;                // signature after our last write or apply
+        public Dictionary<int, ItemDrop.ItemData> Base; // copies of the real content at Synced, by local slot
         public bool InView;               // false until the member took part of a rebuild
     }
 
@@ -406,6 +407,7 @@ internal static class LinkedView
             }
             if (!m.InView) { m.InView = true; m.Chest.m_inventory = view; }
             m.Synced = Signature(m.Real.m_inventory);
+            m.Base = Copy(m);
         }
         applying = true;
         try { view.Changed(false, false); } finally { applying = false; }
@@ -463,6 +465,9 @@ internal static class LinkedView
                 if (m < 0 || !used[m].Add(index - Members[m].Offset)) orphans.Add(item);
                 else buckets[m].Add(new Slot(index - Members[m].Offset, item));
             }
+            // Change from outside since our last write comes into the view before the view is written back.
+            for (int i = 0; i < Members.Count; i++)
+                if (Members[i].InView && Signature(Members[i].Real.m_inventory) != Members[i].Synced) TakeOutside(Members[i], buckets[i], used[i], orphans);
             foreach (var item in orphans)
             {
                 if (!PlaceAnywhere(buckets, used, item))
@@ -480,11 +485,11 @@ internal static class LinkedView
 
                 var current = Signature(m.Real.m_inventory);
                 if (current != m.Synced)
-                    Plugin.Log.LogWarning("Verbundene Kisten: " + m.Chest.m_name + " wurde an der Ansicht vorbei verändert, die Ansicht gilt.");
+                    Plugin.Log.LogWarning("Verbundene Kisten: " + m.Chest.m_name + " wurde an der Ansicht vorbei verändert, die Änderung von außen kommt ins Fenster.");
 
                 // When nothing changed in this chest, skip the write.
                 var byLocal = ByLocal(m);
-                if (byLocal != null && SameContent(byLocal, buckets[i])) { m.Synced = current; continue; }
+                if (byLocal != null && SameContent(byLocal, buckets[i])) { m.Synced = current; m.Base = Copy(m); continue; }
 
                 // Unchanged items keep their existing objects; everything else is written as a fresh clone.
                 var changedSlots = new List<ItemDrop.ItemData>(buckets[i].Count);
@@ -505,10 +510,47 @@ internal static class LinkedView
                 m.Real.m_inventory.AddRange(changedSlots);
                 m.Real.Changed(false, false);
                 m.Synced = Signature(m.Real.m_inventory);
+                m.Base = Copy(m);
             }
         }
         finally { applying = false; }
         DropHomeless();
+    }
+
+    /// <summary>
+    /// Brings what changed in a real inventory outside this view into the view. A slot the view left alone takes
+    /// the real content; on a slot both changed, what came from outside is re-homed, so nothing of it is lost.
+    /// </summary>
+    private static void TakeOutside(Member m, List<Slot> bucket, HashSet<int> used, List<ItemDrop.ItemData> orphans)
+    {
+        var view = Virtual;
+        var real = new Dictionary<int, ItemDrop.ItemData>();
+        foreach (var it in m.Real.m_inventory) real[it.m_gridPos.y * m.Width + it.m_gridPos.x] = it;
+        foreach (var local in real.Keys.Union(m.Base.Keys).ToList())
+        {
+            real.TryGetValue(local, out var now);
+            m.Base.TryGetValue(local, out var before);
+            if (Same(now, before)) continue;
+            var k = bucket.FindIndex(s => s.Local == local);
+            var clone = now?.Clone();
+            if (Same(k < 0 ? null : bucket[k].Item, before))
+            {
+                if (k >= 0) { view.m_inventory.Remove(bucket[k].Item); bucket.RemoveAt(k); used.Remove(local); }
+                if (clone == null) continue;
+                var index = m.Offset + local;
+                clone.m_gridPos = new Vector2i(index % width, index / width);
+                bucket.Add(new Slot(local, clone));
+                used.Add(local);
+            }
+            else
+            {
+                // A stack that grew from outside brings only the difference.
+                if (clone != null && before != null && before.m_shared.m_name == clone.m_shared.m_name) clone.m_stack -= before.m_stack;
+                if (clone == null || clone.m_stack <= 0) continue;
+                orphans.Add(clone);
+            }
+            view.m_inventory.Add(clone);
+        }
     }
 
     /// <summary>
@@ -564,6 +606,15 @@ internal static class LinkedView
         }
         return map;
     }
+
+    static Dictionary<int, ItemDrop.ItemData> Copy(Member m)
+    {
+        var map = new Dictionary<int, ItemDrop.ItemData>();
+        foreach (var it in m.Real.m_inventory) map[it.m_gridPos.y * m.Width + it.m_gridPos.x] = it.Clone();
+        return map;
+    }
+
+    static bool Same(ItemDrop.ItemData a, ItemDrop.ItemData b) { return a == null ? b == null : b != null && SameItem(a, b); }
 
     static bool SameContent(Dictionary<int, ItemDrop.ItemData> real, List<Slot> wanted)
     {
