@@ -102,7 +102,10 @@ public class KernTests
     {
         Ort();
         Druecke(KeyCode.F7);
-        Assert.NotNull(Zeile(GcLoc.Get("gck_title")));
+        Assert.NotNull(Zeile(GcLoc.Get("gck_title")).GetComponentInParent<Canvas>());
+        var inhalt = (RectTransform)Zeile("GC_Kisten 1.6.0").transform.parent.parent;
+        Assert.Same(inhalt, inhalt.parent.GetComponent<UnityEngine.UI.ScrollRect>().content);
+        Assert.Equal(inhalt.childCount, Enumerable.Range(0, inhalt.childCount).Select(i => ((RectTransform)inhalt.GetChild(i)).anchoredPosition.y).Distinct().Count());
         string[] koepfe = Object.FindObjectsOfType<UnityEngine.UI.Text>().Select(t => t.text).Where(t => t.StartsWith("GC_")).ToArray();
         Assert.Equal(new[] { "GC_Schloesser 1.6.0", "GC_Kisten 1.6.0", "GC_Baeume 1.6.0", "GC_BasisEssen 1.6.0" }, koepfe);
 

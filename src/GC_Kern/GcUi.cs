@@ -9,11 +9,12 @@ namespace GC.Shared
     {
         private static Sprite? lockSprite;
 
-        /// <summary>Ein Fenster (zunächst versteckt) mit Überschrift und Inhaltsbereich.</summary>
+        /// <summary>Ein Fenster (zunächst versteckt) auf Jotunns Leinwand, mit Überschrift und Inhaltsbereich.</summary>
         public static GameObject CreateWindow(string name, float width, float height, ref Text header, ref RectTransform body)
         {
             var window = new GameObject(name, typeof(RectTransform), typeof(Image));
             window.SetActive(false);
+            window.transform.SetParent(Jotunn.Managers.GUIManager.CustomGUIFront.transform, false);
             var rect = (RectTransform)window.transform;
             rect.anchorMin = rect.anchorMax = rect.pivot = new Vector2(0.5f, 0.5f);
             rect.sizeDelta = new Vector2(width, height);
@@ -28,24 +29,32 @@ namespace GC.Shared
             return window;
         }
 
-        /// <summary>Ein Bereich, in den Zeilen untereinander kommen; gibt den Inhalt zurück.</summary>
+        /// <summary>Ein rollbarer Bereich, in den Zeilen untereinander kommen; gibt den Inhalt zurück.</summary>
         public static RectTransform CreateScroll(RectTransform parent, float width, float height)
         {
             RectTransform view = Child(parent, "Scroll");
             view.sizeDelta = new Vector2(width, height);
+            view.gameObject.AddComponent<RectMask2D>();
             RectTransform content = Child(view, "Content");
             content.anchorMin = new Vector2(0f, 1f);
             content.anchorMax = Vector2.one;
             content.pivot = new Vector2(0.5f, 1f);
+            view.gameObject.AddComponent<ScrollRect>().content = content;
             return content;
         }
 
+        /// <summary>Eine Zeile unter den vorigen; der Inhalt wächst mit.</summary>
         public static RectTransform CreateRow(RectTransform parent, float height)
         {
+            float top = 0f;
+            for (int i = 0; i < parent.childCount; i++) top += ((RectTransform)parent.GetChild(i)).sizeDelta.y;
             RectTransform row = Child(parent, "Row");
             row.anchorMin = new Vector2(0f, 1f);
             row.anchorMax = Vector2.one;
+            row.pivot = new Vector2(0.5f, 1f);
+            row.anchoredPosition = new Vector2(0f, -top);
             row.sizeDelta = new Vector2(0f, height);
+            parent.sizeDelta = new Vector2(0f, top + height);
             return row;
         }
 

@@ -1,5 +1,6 @@
 // Stand-in für Jotunn, die Modding-Bibliothek (Jotunn, .Utils, .Managers, .Configs): das Plugin selbst,
-// die Netzwerk-Kompatibilitätsangabe, das Sperren der Spielereingabe und das Admin-Attribut für Einstellungen.
+// die Netzwerk-Kompatibilitätsangabe, die Leinwand für eigene Fenster, das Sperren der Spielereingabe und das
+// Admin-Attribut für Einstellungen.
 using System;
 using BepInEx;
 using UnityEngine;
@@ -48,6 +49,10 @@ namespace Jotunn.Managers
     {
         public static GUIManager Instance { get; } = new GUIManager();
         public Color ValheimOrange { get; } = new Color(1f, 0.631f, 0.235f);
+
+        /// <summary>Die Leinwand vor Valheims GUI für eigene Fenster; Jotunn baut sie mit der Szene, hier beim ersten Zugriff.</summary>
+        public static GameObject CustomGUIFront => front != null ? front : front = new GameObject("CustomGUIFront", typeof(RectTransform), typeof(Canvas));
+        private static GameObject front;
 
         /// <summary>Wie viele Fenster die Eingabe gerade sperren.</summary>
         public static int InputBlocks { get; private set; }

@@ -450,6 +450,9 @@ namespace UnityEngine
         public Vector2 anchorMin, anchorMax, pivot, anchoredPosition, sizeDelta, offsetMin, offsetMax;
     }
 
+    /// <summary>Eine Leinwand: nur was unter ihr liegt, zeigt die GUI.</summary>
+    public class Canvas : Behaviour { }
+
     public static class Mathf
     {
         public static float Min(float a, float b) => Math.Min(a, b);
@@ -568,6 +571,13 @@ namespace UnityEngine.UI
         public class ButtonClickedEvent : Events.UnityEvent { }
         public ButtonClickedEvent onClick { get; } = new ButtonClickedEvent();
     }
+
+    public class ScrollRect : MonoBehaviour
+    {
+        public RectTransform content;
+    }
+
+    public class RectMask2D : MonoBehaviour { }
 }
 
 namespace UnityEngine.EventSystems
