@@ -24,11 +24,11 @@ namespace GC.ValheimPlusPlus.LinkedChests
         else
         {
           foreach (string method in new[] { "GetNearbyChests", "GetNearbyChestsForMachine" })
-            if (p.Try(harmony, p.Find(assistant, method), "InventoryAssistant." + method,
+            if (Patching.Try(harmony, Patching.Find(assistant, method), "InventoryAssistant." + method,
                              postfix: new HarmonyMethod(typeof(VPlusDedupe), nameof(Canonicalize)) { priority = Priority.Low }))
               hooks++;
 
-          if (p.Try(harmony, p.Find(assistant, "GetNearbyChestItemsByContainerList"),
+          if (Patching.Try(harmony, Patching.Find(assistant, "GetNearbyChestItemsByContainerList"),
                            "InventoryAssistant.GetNearbyChestItemsByContainerList",
                            prefix: new HarmonyMethod(typeof(VPlusDedupe), nameof(CanonicalizeArgument)) { priority = Priority.First }))
             hooks++;

@@ -6,7 +6,7 @@ using BepInEx.Configuration;
 using GC.Shared;
 using HarmonyLib;
 using UnityEngine;
-using P = GC.ValheimPlusPlus.p;
+using P = GC.ValheimPlusPlus.Patching;
 
 namespace GC.ValheimPlusPlus.StationStorage
 {

@@ -10,7 +10,7 @@ namespace GC.ValheimPlusPlus
     /// Typen und Methoden sich zwischen Builds ändern können. Methode suchen, prüfen, einhängen,
     /// beim ersten Defekt nur warnen statt den ganzen Plugin-Start zu kippen.
     /// </summary>
-    internal static class p
+    internal static class Patching
     {
         /// <summary>Methode am Typ suchen, ohne dass Ambiguität den Start killt.</summary>
         internal static MethodInfo? Find(Type? type, string name, Type[]? args = null)
