@@ -148,7 +148,7 @@ namespace GC.ValheimPlusPlus.ModSchloesser
 
             VppPlugin.Log = Logger;
             VppPlugin.Module = Module;
-            Harmony harmony = new Harmony("sollavex.gc.schloesser");
+            Harmony harmony = new Harmony(GcMod.Guid);
 
             ItemLock.Plugin.Init(Config, harmony);
             StackFix.Plugin.Init(Config, harmony);
@@ -166,7 +166,7 @@ namespace GC.ValheimPlusPlus.ModSchloesser
         private void Start()
         {
             SacrificeGuard.Register();
-            EpicLootGuard.Patch(new Harmony("sollavex.gc.schloesser"));
+            EpicLootGuard.Patch(new Harmony(GcMod.Guid));
         }
 
         private void Update()

@@ -7,7 +7,7 @@ namespace GC.ValheimPlusPlus.LinkedChests
     typeof(ItemDrop.ItemData), typeof(int), typeof(int), typeof(int), typeof(bool))]
   internal static class AddAtPatch
   {
-    [HarmonyPriority(800)]
+    [HarmonyPriority(Priority.First)]
     private static bool Prefix(Inventory __instance, int x, int y, ref bool __result)
     {
       if (LinkedView.IsVirtual(__instance) && LinkedView.IsDead(x, y)) { __result = false; return false; }
@@ -18,7 +18,7 @@ namespace GC.ValheimPlusPlus.LinkedChests
   [HarmonyPatch(typeof(Inventory), nameof(Inventory.AddItem), typeof(ItemDrop.ItemData), typeof(Vector2i))]
   internal static class AddAtPosPatch
   {
-    [HarmonyPriority(800)]
+    [HarmonyPriority(Priority.First)]
     private static bool Prefix(Inventory __instance, Vector2i pos, ref bool __result)
     {
       if (LinkedView.IsVirtual(__instance) && LinkedView.IsDead(pos.x, pos.y)) { __result = false; return false; }

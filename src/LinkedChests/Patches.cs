@@ -25,8 +25,8 @@ internal static class AwakePatch
         __instance.gameObject.AddComponent<LinkTracker>().Container = __instance;
         Links.Register(__instance);
         // The master RPC is registered once per view.
-        if (!nview.m_functions.ContainsKey("GC_LinkMaster".GetStableHashCode()))
-            nview.Register<string>("GC_LinkMaster", (sender, masterId) => Links.OnSetMaster(nview, masterId));
+        if (!nview.m_functions.ContainsKey(Links.RpcSetMaster.GetStableHashCode()))
+            nview.Register<string>(Links.RpcSetMaster, (sender, masterId) => Links.OnSetMaster(nview, masterId));
     }
 }
 

@@ -5,7 +5,7 @@ namespace GC.ValheimPlusPlus.LinkedChests
   [HarmonyPatch(typeof(Container), nameof(Container.RPC_StackResponse))]
   internal static class StackGuardPatch
   {
-    [HarmonyPriority(800)]
+    [HarmonyPriority(Priority.First)]
     private static bool Prefix() => LinkedView.EnsureHealthy();
   }
 }

@@ -114,7 +114,7 @@ namespace GC.ValheimPlusPlus.StationStorage
 
         private static void Save(System.Collections.Generic.List<string> selected)
         {
-            station.View.InvokeRPC("GC_SS_Assign", key, string.Join(";", System.Linq.Enumerable.Distinct(selected)));
+            station.View.InvokeRPC(Plugin.RpcAssign, key, string.Join(";", System.Linq.Enumerable.Distinct(selected)));
             Highlighter.Invalidate();
         }
 

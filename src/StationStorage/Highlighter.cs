@@ -73,7 +73,7 @@ namespace GC.ValheimPlusPlus.StationStorage
         {
             var inputs = new HashSet<Container>();
             foreach (string key in Plugin.InputKeys(station)) inputs.UnionWith(Plugin.Resolve(station, Plugin.Assigned(station, key)));
-            var outputs = new HashSet<Container>(Plugin.Resolve(station, Plugin.Assigned(station, "out")));
+            var outputs = new HashSet<Container>(Plugin.Resolve(station, Plugin.Assigned(station, Plugin.OutputKey)));
 
             var highlighted = new Dictionary<GameObject, Color>();
             foreach (Container chest in inputs.Union(outputs))

@@ -165,7 +165,7 @@ namespace GC.ValheimPlusPlus.StationStorage
         {
             var Keys = new List<string>();
             // enchanting table: one pool
-            if (Station.IsTable) { Keys.Add("mat"); return Keys; }
+            if (Station.IsTable) { Keys.Add(EnchantingChests.TableKey); return Keys; }
 
             Smelter Smelter = Station.Smelter;
             if (Smelter == null) { return Keys; }

@@ -102,9 +102,9 @@ namespace GC.ValheimPlusPlus.StationStorage
 
             // Skip if nothing changed, otherwise the list flickers
             StringBuilder sig = new StringBuilder();
-            foreach (string key in Plugin.InputKeys(station).Append("out"))
+            foreach (string key in Plugin.InputKeys(station).Append(Plugin.OutputKey))
             {
-                sig.Append('|').Append(zdo.GetString("gc_ss_" + key));
+                sig.Append('|').Append(zdo.GetString(Plugin.KeyPrefix + key));
             }
 
             Smelter smelter = station.Smelter;
@@ -126,7 +126,7 @@ namespace GC.ValheimPlusPlus.StationStorage
             }
             else
             {
-                sig.Append('|').Append(station.Level.Item1);
+                sig.Append('|').Append(station.Level.Level);
             }
 
             if (sig.ToString() == signature)
@@ -174,7 +174,7 @@ namespace GC.ValheimPlusPlus.StationStorage
                 int count = group.Count();
                 Row(string.Format("{0}  x{1}", Plugin.ItemName(item), count), GcLoc.Get("gcss_take"), () =>
                 {
-                    smelter.m_nview.InvokeRPC("GC_SS_Take", item, count);
+                    smelter.m_nview.InvokeRPC(Plugin.RpcTake, item, count);
                 }, null, null);
             }
 
@@ -183,7 +183,7 @@ namespace GC.ValheimPlusPlus.StationStorage
                 int whole = Mathf.FloorToInt(fuel);
                 Row(GcLoc.Get("gcss_fuel", Localization.instance.Localize(smelter.m_fuelItem.m_itemData.m_shared.m_name), Mathf.CeilToInt(fuel), smelter.m_maxFuel), whole > 0 ? GcLoc.Get("gcss_take") : null, () =>
                 {
-                    smelter.m_nview.InvokeRPC("GC_SS_TakeFuel", whole);
+                    smelter.m_nview.InvokeRPC(Plugin.RpcTakeFuel, whole);
                 }, null, null);
             }
 
@@ -193,7 +193,7 @@ namespace GC.ValheimPlusPlus.StationStorage
                 string by = conversion != null && conversion.m_to != null ? Plugin.ItemName(conversion.m_to.gameObject.name) : readyOre;
                 Row(GcLoc.Get("gcss_ready", by, ready), GcLoc.Get("gcss_take"), () =>
                 {
-                    smelter.m_nview.InvokeRPC("GC_SS_TakeOutput");
+                    smelter.m_nview.InvokeRPC(Plugin.RpcTakeOutput);
                 }, null, null);
             }
 
@@ -268,8 +268,8 @@ namespace GC.ValheimPlusPlus.StationStorage
                 foreach (string key in Plugin.InputKeys(target))
                 {
                     string what =
-                        key == "mat" ? GcLoc.Get("gcss_table_material") :
-                        key == "fuel" ? Localization.instance.Localize(smelter.m_fuelItem.m_itemData.m_shared.m_name) :
+                        key == EnchantingChests.TableKey ? GcLoc.Get("gcss_table_material") :
+                        key == Plugin.FuelKey ? Localization.instance.Localize(smelter.m_fuelItem.m_itemData.m_shared.m_name) :
                         Plugin.ItemName(key);
                     ChestRow(target, key, GcLoc.Get("gcss_input_chests", what, Plugin.Assigned(target, key).Count));
                 }
@@ -277,7 +277,7 @@ namespace GC.ValheimPlusPlus.StationStorage
 
             if (output)
             {
-                ChestRow(target, "out", GcLoc.Get("gcss_output_chests", Plugin.Assigned(target, "out").Count));
+                ChestRow(target, Plugin.OutputKey, GcLoc.Get("gcss_output_chests", Plugin.Assigned(target, Plugin.OutputKey).Count));
             }
 
             string hint = "<i>" + GcLoc.Get(target.IsTable ? "gcss_chests_note_table" : target.IsProducer ? "gcss_chests_note_producer" : "gcss_chests_note") + "</i>";
@@ -290,7 +290,7 @@ namespace GC.ValheimPlusPlus.StationStorage
             int found = all.Count(id => LinkedChests.Links.Find(id) != null);
             string label = text + (found < all.Count ? " " + GcLoc.Get("gcss_found", found) : "");
 
-            Row(label, GcLoc.Get("gcss_pick"), () => Pick(target, key), all.Count > 0 ? GcLoc.Get("gcss_clear") : null, () => target.View.InvokeRPC("GC_SS_Assign", key, ""));
+            Row(label, GcLoc.Get("gcss_pick"), () => Pick(target, key), all.Count > 0 ? GcLoc.Get("gcss_clear") : null, () => target.View.InvokeRPC(Plugin.RpcAssign, key, ""));
         }
 
         private static void Pick(Station target, string key)
@@ -333,7 +333,7 @@ namespace GC.ValheimPlusPlus.StationStorage
                 return;
             }
 
-            Rpcs.ToOwner(smelter.m_nview, "GC_SS_AddOre", new object[] { prefab, moved, hacked });
+            Rpcs.ToOwner(smelter.m_nview, Plugin.RpcAddOre, prefab, moved, hacked);
             Gc.TopLeft(GcLoc.Get("gcss_added", moved, Plugin.ItemName(prefab)));
         }
 
@@ -369,7 +369,7 @@ namespace GC.ValheimPlusPlus.StationStorage
                 return;
             }
 
-            Rpcs.ToOwner(smelter.m_nview, "GC_SS_AddFuel", new object[] { moved });
+            Rpcs.ToOwner(smelter.m_nview, Plugin.RpcAddFuel, moved);
             Gc.TopLeft(GcLoc.Get("gcss_added", moved, Localization.instance.Localize(sharedName)));
         }
 

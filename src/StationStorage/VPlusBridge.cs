@@ -131,7 +131,7 @@ namespace GC.ValheimPlusPlus.StationStorage
                 Station station = Station.Of(machine.transform);
                 if (station != null && station.IsProducer && station.GameObject == machine)
                 {
-                    List<Container> producerStock = Plugin.Resolve(station, Plugin.Assigned(station, "out"));
+                    List<Container> producerStock = Plugin.Resolve(station, Plugin.Assigned(station, Plugin.OutputKey));
                     if (producerStock.Count > 0) __result = producerStock;
                 }
                 return;
@@ -143,7 +143,7 @@ namespace GC.ValheimPlusPlus.StationStorage
             if (pass.Mode == Mode.Output)
             {
                 if (!OutputReady) return;
-                pass.Outputs ??= Plugin.Resolve(pass.Station, Plugin.Assigned(pass.Station, "out"));
+                pass.Outputs ??= Plugin.Resolve(pass.Station, Plugin.Assigned(pass.Station, Plugin.OutputKey));
                 if (pass.Outputs.Count > 0) __result = new List<Container>(pass.Outputs);
                 return;
             }

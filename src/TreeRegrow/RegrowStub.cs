@@ -46,13 +46,13 @@ namespace GC.ValheimPlusPlus.TreeRegrow {
 
             long at = zdo.GetLong(Plugin.TimeKey, 0);
             if (at == 0) {                                          // noch keine Zeit: beim ersten Mal eine ziehen
-                zdo.Set(Plugin.TimeKey, Now + (long)(Plugin.RegrowSeconds(tree) * 10000000.0));
+                zdo.Set(Plugin.TimeKey, Now + (long)(Plugin.RegrowSeconds(tree) * TimeSpan.TicksPerSecond));
                 return;
             }
             if (Now < at) return;                                  // noch nicht soweit
 
             if (Blocked()) {                                      // Platz zuerst räumen: sonst klemmt der neue Baum im Objekt
-                zdo.Set(Plugin.TimeKey, Now + 6000000000L);       // in zehn Minuten nochmal versuchen
+                zdo.Set(Plugin.TimeKey, Now + 10 * TimeSpan.TicksPerMinute);     // in zehn Minuten nochmal versuchen
                 return;
             }
             Regrow(zdo);
@@ -75,7 +75,7 @@ namespace GC.ValheimPlusPlus.TreeRegrow {
             GameObject? prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(treePrefab) : null;
             if (prefab == null) {
                 Plugin.Log.LogWarning($"Kein Baum für Stumpf {Utils.GetPrefabName(gameObject)} gefunden, Nachwachsen übersprungen.");
-                zdo.Set(Plugin.TimeKey, Now + 36000000000L);          // in einer Stunde wieder versuchen, statt jeden Check zu loggen
+                zdo.Set(Plugin.TimeKey, Now + TimeSpan.TicksPerHour);        // in einer Stunde wieder versuchen, statt jeden Check zu loggen
                 return;
             }
 
@@ -108,7 +108,7 @@ namespace GC.ValheimPlusPlus.TreeRegrow {
             if (hoverBlocked) return GcLoc.Get("gctr_hover_blocked");
             long remaining = at - Now;
             if (remaining <= 0) return GcLoc.Get("gctr_hover_soon");
-            long seconds = (long)Math.Ceiling(remaining / 10000000.0);
+            long seconds = (long)Math.Ceiling((double)remaining / TimeSpan.TicksPerSecond);
             string time = $"{seconds / 3600:00}:{seconds / 60 % 60:00}:{seconds % 60:00}";
             return GcLoc.Get("gctr_hover_time", time);
         }
