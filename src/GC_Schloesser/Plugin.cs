@@ -57,13 +57,13 @@ namespace GC.ValheimPlusPlus
                 return false;
             }
 
-            HarmonyMethod[] handler = { prefix, postfix, finalizer };
-            foreach (HarmonyMethod h in handler)
+            HarmonyMethod[] handlers = { prefix, postfix, finalizer };
+            foreach (HarmonyMethod h in handlers)
             {
-                string sachen = h?.method != null ? Mismatch(target, h.method) : null;
-                if (sachen != null)
+                string mismatch = h?.method != null ? Mismatch(target, h.method) : null;
+                if (mismatch != null)
                 {
-                    ModState.Log.LogWarning($"ValheimPlus: {what} passt nicht ({sachen}), nicht eingehängt.");
+                    ModState.Log.LogWarning($"ValheimPlus: {what} passt nicht ({mismatch}), nicht eingehängt.");
                     return false;
                 }
             }
@@ -76,7 +76,7 @@ namespace GC.ValheimPlusPlus
             catch (Exception e)
             {
                 ModState.Log.LogWarning($"ValheimPlus: {what} konnte nicht eingehängt werden: {e.Message}");
-                foreach (HarmonyMethod h in handler)
+                foreach (HarmonyMethod h in handlers)
                 {
                     if (h?.method != null)
                     {

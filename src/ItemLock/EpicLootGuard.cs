@@ -28,11 +28,11 @@ namespace GC.ValheimPlusPlus.ItemLock
 
                 // Counting and removing cost items run in the crafting context,
                 // so red-locked items never pay.
-                var il = AccessTools.TypeByName("EpicLoot_UnityLib.InventoryManagement");
+                var inventoryManagement = AccessTools.TypeByName("EpicLoot_UnityLib.InventoryManagement");
                 int costWrapped = 0;
                 foreach (var method in new[] {
-                    il != null ? AccessTools.Method(il, "CountItem", new[] { typeof(string) }) : null,
-                    il != null ? AccessTools.Method(il, "RemoveItem", new[] { typeof(string), typeof(int) }) : null }) {
+                    inventoryManagement != null ? AccessTools.Method(inventoryManagement, "CountItem", new[] { typeof(string) }) : null,
+                    inventoryManagement != null ? AccessTools.Method(inventoryManagement, "RemoveItem", new[] { typeof(string), typeof(int) }) : null }) {
                     if (method == null)
                         continue;
                     harmony.Patch(method,

@@ -12,7 +12,7 @@ namespace GC.ValheimPlusPlus.TreeRegrow {
     public class RegrowStub : MonoBehaviour, Hoverable {
         private ZNetView? nview;
 
-        private string? fellenTree;  // der Baum, den dieser Spawn fällt
+        private string? felledTree;  // der Baum, den dieser Spawn fällt
         private float hoverCheckUntil;
         private bool hoverBlocked;
 
@@ -22,15 +22,15 @@ namespace GC.ValheimPlusPlus.TreeRegrow {
         private void Awake() {
             // Entsteht der Stumpf gerade dort, wo ein Baum fällt, merkt er sich diesen Baum.
             if (Plugin.PendingTree != null && Vector3.Distance(Plugin.PendingPosition, transform.position) < 1f) {
-                fellenTree = Plugin.PendingTree;
+                felledTree = Plugin.PendingTree;
             }
         }
         private void Start() {
             nview = GetComponent<ZNetView>();
             if (nview == null || nview.GetZDO() == null) return;
 
-            if (fellenTree != null && nview.IsOwner()) {
-                nview.GetZDO().Set(Plugin.TreeKey, fellenTree);
+            if (felledTree != null && nview.IsOwner()) {
+                nview.GetZDO().Set(Plugin.TreeKey, felledTree);
             }
             InvokeRepeating(nameof(Check), UnityEngine.Random.Range(3f, 10f), 15f);
         }
