@@ -190,7 +190,7 @@ internal static class GridIconPatch
                 badge = obj.transform;
             }
             if (has)
-                ((Graphic)badge.GetComponent<Image>()).color = Gc.IsHardLocked(item) ? Plugin.RedLock : Plugin.WhiteLock;
+                badge.GetComponent<Image>().color = Gc.IsHardLocked(item) ? Plugin.RedLock : Plugin.WhiteLock;
             if (badge.gameObject.activeSelf != has) badge.gameObject.SetActive(has);
         }
     }

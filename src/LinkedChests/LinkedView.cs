@@ -592,7 +592,7 @@ internal static class LinkedView
         return hash;
     }
 
-    private static int Mix(int a, int b) { unchecked { var x = a * (int)0x9E3779B1 ^ b; var y = (x ^ (int)((uint)x >> 15)) * unchecked((int)0x85EBCA77); return y ^ (int)((uint)y >> 13); } }
+    private static int Mix(int a, int b) { unchecked { var x = a * (int)0x9E3779B1 ^ b; var y = (x ^ (int)((uint)x >> 15)) * (int)0x85EBCA77; return y ^ (int)((uint)y >> 13); } }
 
     static Dictionary<int, ItemDrop.ItemData> ByLocal(Member m)
     {

@@ -31,17 +31,17 @@ namespace GC.ValheimPlusPlus.StationStorage
           ?.GetMethod("RegisterInventoryProvider", BindingFlags.Public | BindingFlags.Static);
         TableType = AccessTools.TypeByName("EpicLoot_UnityLib.EnchantingTable");
         System.Type ui = AccessTools.TypeByName("EpicLoot_UnityLib.EnchantingTableUI");
-        System.Type bridge = AccessTools.TypeByName("ValheimPlus.InventoryAssistant");
-        if (register == null || TableType == null || ui == null || bridge == null) return;
+        System.Type assistant = AccessTools.TypeByName("ValheimPlus.InventoryAssistant");
+        if (register == null || TableType == null || ui == null || assistant == null) return;
 
         uiInstance = AccessTools.Property(ui, "instance");
         uiSource = AccessTools.Property(ui, "SourceTable");
         uiVisible = AccessTools.Method(ui, "IsVisible");
-        nearbyChests = bridge.GetMethods(BindingFlags.Public | BindingFlags.Static)
+        nearbyChests = assistant.GetMethods(BindingFlags.Public | BindingFlags.Static)
           .FirstOrDefault(m => m.Name == "GetNearbyChests" && m.GetParameters().Length >= 3
                                && m.GetParameters()[0].ParameterType == typeof(GameObject));
-        chestItems = AccessTools.Method(bridge, "GetNearbyChestItemsByContainerList", new[] { typeof(List<Container>) });
-        removeFromChest = AccessTools.Method(bridge, "RemoveItemFromChest",
+        chestItems = AccessTools.Method(assistant, "GetNearbyChestItemsByContainerList", new[] { typeof(List<Container>) });
+        removeFromChest = AccessTools.Method(assistant, "RemoveItemFromChest",
           new[] { typeof(Container), typeof(string), typeof(int) });
         configCurrent = AccessTools.Property(AccessTools.TypeByName("ValheimPlus.Configurations.Configuration"), "Current");
         if (uiInstance == null || uiSource == null || uiVisible == null || nearbyChests == null
@@ -85,13 +85,13 @@ namespace GC.ValheimPlusPlus.StationStorage
       try
       {
         object config = configCurrent?.GetValue(null);
-        object ce = config == null ? null : AccessTools.Property(config.GetType(), "CraftFromChest")?.GetValue(config);
-        if (ce == null) return false;
-        System.Type t = ce.GetType();
-        range = Mathf.Clamp(AccessTools.Property(t, "range")?.GetValue(ce) is float f ? f : 20f, 1f, 50f);
-        fromTable = !(AccessTools.Property(t, "checkFromWorkbench")?.GetValue(ce) is bool cw && !cw);
-        checkWard = !(AccessTools.Property(t, "ignorePrivateAreaCheck")?.GetValue(ce) is bool sw && sw);
-        return AccessTools.Property(t, "IsEnabled")?.GetValue(ce) is bool en && en;
+        object craftFromChest = config == null ? null : AccessTools.Property(config.GetType(), "CraftFromChest")?.GetValue(config);
+        if (craftFromChest == null) return false;
+        System.Type t = craftFromChest.GetType();
+        range = Mathf.Clamp(AccessTools.Property(t, "range")?.GetValue(craftFromChest) is float f ? f : 20f, 1f, 50f);
+        fromTable = !(AccessTools.Property(t, "checkFromWorkbench")?.GetValue(craftFromChest) is bool fromWorkbench && !fromWorkbench);
+        checkWard = !(AccessTools.Property(t, "ignorePrivateAreaCheck")?.GetValue(craftFromChest) is bool ignoreWard && ignoreWard);
+        return AccessTools.Property(t, "IsEnabled")?.GetValue(craftFromChest) is bool enabled && enabled;
       }
       catch { return false; }
     }
@@ -110,7 +110,7 @@ namespace GC.ValheimPlusPlus.StationStorage
           .ToList();
       else if (VPlusSettings(out float range, out bool fromTable, out bool checkWard))
       {
-        GameObject origin = fromTable ? ((Component)table).gameObject : ((Component)Player.m_localPlayer).gameObject;
+        GameObject origin = fromTable ? table.gameObject : Player.m_localPlayer.gameObject;
         ParameterInfo[] parameters = nearbyChests.GetParameters();
         object[] arguments = new object[parameters.Length];
         for (int i = 0; i < parameters.Length; i++)

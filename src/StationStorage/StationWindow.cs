@@ -145,7 +145,7 @@ namespace GC.ValheimPlusPlus.StationStorage
             else if (station.IsTable)
             {
                 Section(GcLoc.Get("gcss_section_table"));
-                Row(EnchantingChests.Describe(station), null, null, null, null);
+                Row(EnchantingChests.Describe(station));
             }
             else
             {
@@ -165,17 +165,17 @@ namespace GC.ValheimPlusPlus.StationStorage
             Section(GcLoc.Get("gcss_section_queue", queue.Count, smelter.m_maxOre));
             if (queue.Count == 0)
             {
-                Row(GcLoc.Get("gcss_empty"), null, null, null, null);
+                Row(GcLoc.Get("gcss_empty"));
             }
 
-            foreach (IGrouping<string, string> group in queue.GroupBy((string name) => name))
+            foreach (IGrouping<string, string> group in queue.GroupBy(name => name))
             {
                 string item = group.Key;
                 int count = group.Count();
                 Row(string.Format("{0}  x{1}", Plugin.ItemName(item), count), GcLoc.Get("gcss_take"), () =>
                 {
                     smelter.m_nview.InvokeRPC(Plugin.RpcTake, item, count);
-                }, null, null);
+                });
             }
 
             if (smelter.m_fuelItem != null)
@@ -184,7 +184,7 @@ namespace GC.ValheimPlusPlus.StationStorage
                 Row(GcLoc.Get("gcss_fuel", Localization.instance.Localize(smelter.m_fuelItem.m_itemData.m_shared.m_name), Mathf.CeilToInt(fuel), smelter.m_maxFuel), whole > 0 ? GcLoc.Get("gcss_take") : null, () =>
                 {
                     smelter.m_nview.InvokeRPC(Plugin.RpcTakeFuel, whole);
-                }, null, null);
+                });
             }
 
             if (ready > 0)
@@ -194,7 +194,7 @@ namespace GC.ValheimPlusPlus.StationStorage
                 Row(GcLoc.Get("gcss_ready", by, ready), GcLoc.Get("gcss_take"), () =>
                 {
                     smelter.m_nview.InvokeRPC(Plugin.RpcTakeOutput);
-                }, null, null);
+                });
             }
 
             Section(GcLoc.Get("gcss_section_add"));
@@ -218,7 +218,7 @@ namespace GC.ValheimPlusPlus.StationStorage
                 Row(GcLoc.Get("gcss_have", Localization.instance.Localize(item.m_shared.m_name), have), GcLoc.Get("gcss_add_all"), () =>
                 {
                     AddOre(smelter, prefab, item.m_shared.m_name);
-                }, null, null);
+                });
             }
 
             if (smelter.m_fuelItem != null)
@@ -231,13 +231,13 @@ namespace GC.ValheimPlusPlus.StationStorage
                     Row(GcLoc.Get("gcss_have", Localization.instance.Localize(fuelName), have), GcLoc.Get("gcss_add_all"), () =>
                     {
                         AddFuel(smelter, fuelName);
-                    }, null, null);
+                    });
                 }
             }
 
             if (!any)
             {
-                Row(GcLoc.Get("gcss_nothing_to_add"), null, null, null, null);
+                Row(GcLoc.Get("gcss_nothing_to_add"));
             }
         }
 
@@ -248,7 +248,7 @@ namespace GC.ValheimPlusPlus.StationStorage
             Row(GcLoc.Get("gcss_level", producer.ProductName, level, max), level > 0 ? GcLoc.Get("gcss_take") : null, () =>
             {
                 producer.Extract();
-            }, null, null);
+            });
         }
 
         private static void BuildChests(Station target)
@@ -281,7 +281,7 @@ namespace GC.ValheimPlusPlus.StationStorage
             }
 
             string hint = "<i>" + GcLoc.Get(target.IsTable ? "gcss_chests_note_table" : target.IsProducer ? "gcss_chests_note_producer" : "gcss_chests_note") + "</i>";
-            Row(hint, null, null, null, null);
+            Row(hint);
         }
 
         private static void ChestRow(Station target, string key, string text)
@@ -324,7 +324,7 @@ namespace GC.ValheimPlusPlus.StationStorage
                 return;
             }
 
-            bool hacked = inventory.m_inventory.Exists((ItemDrop.ItemData item) => item.m_shared.m_name == sharedName && item.m_cheated);
+            bool cheated = inventory.m_inventory.Exists(item => item.m_shared.m_name == sharedName && item.m_cheated);
 
             inventory.RemoveItem(sharedName, take);
             int moved = have - inventory.CountItems(sharedName);
@@ -333,7 +333,7 @@ namespace GC.ValheimPlusPlus.StationStorage
                 return;
             }
 
-            Rpcs.ToOwner(smelter.m_nview, Plugin.RpcAddOre, prefab, moved, hacked);
+            Rpcs.ToOwner(smelter.m_nview, Plugin.RpcAddOre, prefab, moved, cheated);
             Gc.TopLeft(GcLoc.Get("gcss_added", moved, Plugin.ItemName(prefab)));
         }
 
