@@ -25,7 +25,7 @@ namespace GC.ValheimPlusPlus.ModBaeume {
             Module.TakeOverOldSettings();
             GcMod.PatchAll(harmony);
 
-            // 4 Baeume, eigene Seite im Menue.
+            // Baeume, eigene Seite im Menue.
             Module.MenuGroup(key => GcLoc.Get("vpp_" + key)).Main("treeregrow", TreeRegrow.Plugin.Enabled,
                 () => TreeRegrow.Plugin.Blocked, "GC_TreeRegrow")
                 .Sub("treeregrow_override", TreeRegrow.Plugin.OverrideMinutes, 10, " min")

@@ -26,7 +26,7 @@ namespace GC.ValheimPlusPlus.ModBasisEssen {
             Module.IsOn = () => BaseFood.Plugin.On;
             GcMod.PatchAll(harmony);
 
-            // 6 Hunger in der Basis, Seite im Menue.
+            // Hunger in der Basis, Seite im Menue.
             Module.MenuGroup(key => GcLoc.Get("vpp_" + key)).Main("basefood", BaseFood.Plugin.Enabled)
                 .Sub("basefood_workbench", BaseFood.Plugin.WorkbenchPercent, 10, " %")
                 .Sub("basefood_ward", BaseFood.Plugin.WardPercent, 10, " %")
