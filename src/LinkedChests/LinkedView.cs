@@ -466,8 +466,9 @@ internal static class LinkedView
                 else buckets[m].Add(new Slot(index - Members[m].Offset, item));
             }
             // Change from outside since our last write comes into the view before the view is written back.
+            var signatures = Members.Select(member => Signature(member.Real.m_inventory)).ToList();
             for (int i = 0; i < Members.Count; i++)
-                if (Members[i].InView && Signature(Members[i].Real.m_inventory) != Members[i].Synced) TakeOutside(Members[i], buckets[i], used[i], orphans);
+                if (Members[i].InView && signatures[i] != Members[i].Synced) TakeOutside(Members[i], buckets[i], used[i], orphans);
             foreach (var item in orphans)
             {
                 if (!PlaceAnywhere(buckets, used, item))
@@ -483,13 +484,13 @@ internal static class LinkedView
                 var m = Members[i];
                 if (!m.InView || m.Chest == null || m.Chest.m_nview == null || !m.Chest.m_nview.IsValid() || !m.Chest.m_nview.IsOwner()) continue;
 
-                var current = Signature(m.Real.m_inventory);
+                var current = signatures[i];
                 if (current != m.Synced)
                     Plugin.Log.LogWarning("Verbundene Kisten: " + m.Chest.m_name + " wurde an der Ansicht vorbei verändert, die Änderung von außen kommt ins Fenster.");
 
                 // When nothing changed in this chest, skip the write.
                 var byLocal = ByLocal(m);
-                if (byLocal != null && SameContent(byLocal, buckets[i])) { m.Synced = current; m.Base = Copy(m); continue; }
+                if (byLocal != null && SameContent(byLocal, buckets[i])) { if (current != m.Synced) { m.Synced = current; m.Base = Copy(m); } continue; }
 
                 // Unchanged items keep their existing objects; everything else is written as a fresh clone.
                 var changedSlots = new List<ItemDrop.ItemData>(buckets[i].Count);
